@@ -1,0 +1,45 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Tests
+{
+	// Runs a built program under Mono as a user does, feeding standard input and reading its output.
+	public class Program
+	{
+		public int ExitCode;
+		public string Output;
+		public byte[] OutputBytes;
+		public string Error;
+
+		public static string Dir => Path.GetDirectoryName(new System.Uri(typeof(Program).Assembly.CodeBase).LocalPath);
+
+		public static Program Run(string exe, string[] args, string input, Encoding encoding = null)
+		{
+			var info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, exe) }.Concat(args).Select(Quote))) {
+				UseShellExecute = false,
+				RedirectStandardInput = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+			};
+			using (var process = Process.Start(info)) {
+				var error = process.StandardError.ReadToEndAsync();
+				var output = new MemoryStream();
+				var copy = process.StandardOutput.BaseStream.CopyToAsync(output);
+				if (input != null) {
+					byte[] bytes = (encoding ?? Encoding.UTF8).GetBytes(input);
+					process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+				}
+				process.StandardInput.Close();
+				copy.Wait();
+				process.WaitForExit();
+				var result = new Program { ExitCode = process.ExitCode, OutputBytes = output.ToArray(), Error = error.Result };
+				result.Output = (encoding ?? Encoding.UTF8).GetString(result.OutputBytes);
+				return result;
+			}
+		}
+
+		static string Quote(string arg) => "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+	}
+}
