@@ -8,7 +8,7 @@ using System.Text;
 
 namespace MailMigrator.Core.Dumps
 {
-    public class DumpWriter
+    public class DumpWriter : IDumpWriter
     {
         Stream outStream;
 

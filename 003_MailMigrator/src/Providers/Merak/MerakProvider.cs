@@ -189,7 +189,7 @@ namespace MailMigrator.Providers.Merak
 					// Each SelectBox logs in over IMAP, so the attempt limit is raised for
 					// accounts with many folders.
 					imapProvider.MaxLoginAttempts = 120;
-					string[] boxes = imapProvider.LoadFolders(mailAccount);
+					string[] boxes = imapProvider.LoadFolders(mailAccount).ToArray();
 					foreach (string box in boxes)
 					{
 						string folder = MailMessageFolderUtils.Unpack(box, "/");

@@ -19,7 +19,7 @@ namespace MailMigrator.Providers.TCP
 	/// Folder names are kept in packed form in m_folders and are unpacked with the server's
 	/// delimiter only when sent in a command.
 	/// </summary>
-	public sealed class IMAPProvider : TCPBackupProvider, IRestoreProvider
+	public sealed class IMAPProvider : TCPBackupProvider, IBackupProvider, IRestoreProvider
 	{
 		public IMAPProvider()
 		  : base("localhost", MailMigrator.Providers.TCP.TCPClient.STDPORT_IMAP4)
@@ -61,11 +61,12 @@ namespace MailMigrator.Providers.TCP
 				String date = String.Empty;
 
 				// The message's stored folder path is rebuilt with this server's delimiter, so
-				// restoring to a server with a different separator still maps the hierarchy.
+				// restoring to a server with a different separator still maps the hierarchy. It is
+				// packed again with that delimiter, as the cached names and FindOrCreateMapFolder want.
 				string mapFolderName = mailMessage.GetFolderName(m_folderDelimiter);
 				if (!string.IsNullOrEmpty(mapFolderName))
 				{
-					mailFolder = mapFolderName;
+					mailFolder = MailMessageFolderUtils.Pack(mapFolderName, m_folderDelimiter);
 				}
 
 				flags = mailMessage.GetFlagsAsString();

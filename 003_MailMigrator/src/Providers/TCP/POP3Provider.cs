@@ -15,7 +15,7 @@ namespace MailMigrator.Providers.TCP
     /// Backs up a POP3 mailbox as a single unnamed folder. POP3 has no flags, so messages are
     /// dumped with IMAPFlags.None.
     /// </summary>
-    public class POP3Provider : TCPBackupProvider
+    public class POP3Provider : TCPBackupProvider, IBackupProvider
     {
         const string A_OK = "+OK";
 

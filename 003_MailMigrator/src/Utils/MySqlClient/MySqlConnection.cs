@@ -86,7 +86,7 @@ namespace MailMigrator.Utils.MySqlClient
         internal static extern IntPtr mysql_fetch_lengths(IntPtr result);
 
         [DllImport(MARIADB_DLL)]
-        internal static extern MySqlField mysql_fetch_field_direct(IntPtr result, uint fieldNumber); 
+        internal static extern IntPtr mysql_fetch_field_direct(IntPtr result, uint fieldNumber); 
 
         [DllImport(MARIADB_DLL)]
         internal static extern IntPtr mysql_fetch_row(IntPtr result);

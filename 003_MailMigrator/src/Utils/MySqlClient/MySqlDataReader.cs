@@ -266,7 +266,7 @@ namespace MailMigrator.Utils.MySqlClient
             for(uint i = 0; i < numFields; i++) {
                 // Field numbers run from 0 to numFields - 1, so the map indexes match the
                 // positions in each row array.
-                var field = MySqlConnection.mysql_fetch_field_direct(_result, i);
+                var field = Marshal.PtrToStructure<MySqlConnection.MySqlField>(MySqlConnection.mysql_fetch_field_direct(_result, i));
                 _fieldsByName[field.name] = (int) i;
                 _fieldsByIndex[(int) i] = field.name;
             }
