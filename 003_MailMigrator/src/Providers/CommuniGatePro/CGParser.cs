@@ -66,11 +66,11 @@ namespace MailMigrator.Providers.CommuniGatePro
 						}
 						else if (Value[i + 1] == 'x' || Value[i + 1] == 'X')
 						{
-							// A hex escape reads two digits, so "\x41" gives 'A'; i moves past the
-							// x and the first digit here, and the loop step passes the second.
+							// A hex escape reads two digits, so "\x41" gives 'A'; i moves to the
+							// second digit here, and the loop step passes it.
 							sb.Append((char)ushort.Parse(Value.Substring(i + 2, 2),
 								System.Globalization.NumberStyles.AllowHexSpecifier));
-							i += 2;
+							i += 3;
 						}
 						else if (Value[i + 1] == 'n')
 						{

@@ -94,8 +94,8 @@ namespace MailMigrator.Providers.CommuniGatePro
         }
 
         /// <summary>
-        /// Reads the main domain's name from the settings file; without a base folder or settings
-        /// file every domain is looked for under Domains.
+        /// Reads the main domain's name from the settings file; without it every domain is looked
+        /// for under Domains, and without a base folder no account is found.
         /// </summary>
         public override void Start()
         {
