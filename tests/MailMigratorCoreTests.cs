@@ -53,11 +53,11 @@ namespace Tests
 				MailMessage a = reader.ReadMessage(), b = reader.ReadMessage();
 				Assert.Null(reader.ReadMessage());
 				reader.Close();
-				Assert.Equal("a@host", a.MessageId);
+				Assert.Equal("a@host", a.UID);
 				Assert.Equal("Work.Projects.2026", a.GetFolderName("."));
 				Assert.Equal("\\Seen \\Flagged", a.GetFlagsAsString());
 				Assert.Equal(first, a.BodyContent);
-				Assert.Equal(HashUtils.CalculateHashForFile(eml), b.MessageId);
+				Assert.Equal(HashUtils.CalculateHashForFile(eml), b.UID);
 				Assert.Equal("", b.GetFolderName("/"));
 				Assert.Equal("", b.GetFlagsAsString());
 				Assert.Equal(File.ReadAllBytes(eml), b.BodyContent);

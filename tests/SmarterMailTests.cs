@@ -51,7 +51,7 @@ namespace Tests
 			var messages = new List<string>();
 			MailMessage message;
 			while ((message = reader.ReadMessage()) != null)
-				messages.Add(message.MessageId + "|" + message.GetFolderName("/") + "|" + message.GetFlagsAsString() + "|" + Encoding.ASCII.GetString(message.BodyContent));
+				messages.Add(message.UID + "|" + message.GetFolderName("/") + "|" + message.GetFlagsAsString() + "|" + Encoding.ASCII.GetString(message.BodyContent));
 			reader.Close();
 			return messages;
 		}

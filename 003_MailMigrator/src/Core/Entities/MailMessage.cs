@@ -14,14 +14,11 @@ namespace MailMigrator.Core.Entities
     {
         public MailMessage(string messageId, string folder, IMAPFlags flags, byte[] contents)
         {
-            MessageId = messageId;
             UID = messageId;
             m_folder = folder;
             m_flags = flags;
             BodyContent = contents;
         }
-
-        public string MessageId { get; private set; }
 
         public byte[] BodyContent { get; private set; }
 

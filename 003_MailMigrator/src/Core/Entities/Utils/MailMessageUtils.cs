@@ -45,7 +45,7 @@ namespace MailMigrator.Core.Entities.Utils
         }
 
         /// <summary>
-        /// The file name without folder and extension, in lower case: "C:\box\ABC.mai" gives "abc".
+        /// The file name without folder and extension, in lower case: "box/ABC.mai" gives "abc".
         /// </summary>
         public static string NormalizeFilename(string path)
         {
