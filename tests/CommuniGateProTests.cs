@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using MailMigrator.Core.Dumps;
 using MailMigrator.Core.Entities;
@@ -37,19 +38,8 @@ namespace Tests
 		Program Backup(string account, string extra = "--password=x") => Program.Run("MailMigrator.exe",
 			new[] { "--backup", "--provider=communigate", "--account=" + account, extra, "--communigate-base-path=" + baseDir }, null);
 
-		List<string> ReadDump(Program run)
-		{
-			Assert.True(run.ExitCode == 0, run.Error);
-			string file = Path.Combine(baseDir, "dump");
-			File.WriteAllBytes(file, run.OutputBytes);
-			var reader = new DumpReader(file);
-			var messages = new List<string>();
-			MailMessage message;
-			while ((message = reader.ReadMessage()) != null)
-				messages.Add(message.GetFolderName("/") + "|" + Encoding.ASCII.GetString(message.BodyContent));
-			reader.Close();
-			return messages;
-		}
+		static List<string> ReadDump(Program run) => run.ReadDump()
+			.Select(m => m.GetFolderName("/") + "|" + Encoding.ASCII.GetString(m.BodyContent)).ToList();
 
 		[Fact]
 		public void BacksUpMailboxesOfMainAndOtherDomain()

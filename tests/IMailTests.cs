@@ -62,16 +62,7 @@ namespace Tests
 		{
 			var run = Program.Run("MailMigrator.exe", new[] { "--backup", "--provider=imail", "--account=" + account, "--password=secret" }, null,
 				env: new Dictionary<string, string> { ["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg"), ["MONO_IOMAP"] = "all" });
-			Assert.True(run.ExitCode == 0, run.Error);
-			string dump = Path.Combine(root, "dump");
-			File.WriteAllBytes(dump, run.OutputBytes);
-			var reader = new DumpReader(dump);
-			var messages = new List<MailMessage>();
-			for (MailMessage message; (message = reader.ReadMessage()) != null;) {
-				messages.Add(message);
-			}
-			reader.Close();
-			return messages;
+			return run.ReadDump();
 		}
 
 		[Fact]

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using MailMigrator.Core.Dumps;
+using MailMigrator.Core.Entities;
 
 namespace Tests
 {
@@ -40,6 +43,22 @@ namespace Tests
 				result.Output = (encoding ?? Encoding.UTF8).GetString(result.OutputBytes);
 				return result;
 			}
+		}
+
+		// The messages of the dump that a successful run wrote to standard output.
+		public List<MailMessage> ReadDump()
+		{
+			Xunit.Assert.True(ExitCode == 0, Error);
+			string file = Path.GetTempFileName();
+			File.WriteAllBytes(file, OutputBytes);
+			var reader = new DumpReader(file);
+			var messages = new List<MailMessage>();
+			for (MailMessage message; (message = reader.ReadMessage()) != null;) {
+				messages.Add(message);
+			}
+			reader.Close();
+			File.Delete(file);
+			return messages;
 		}
 
 		static string Quote(string arg) => "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";

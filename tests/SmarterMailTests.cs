@@ -42,19 +42,8 @@ namespace Tests
 			s.Write(bytes, 0, bytes.Length);
 		}
 
-		List<string> ReadDump(Program run)
-		{
-			Assert.True(run.ExitCode == 0, run.Error);
-			string file = Path.Combine(baseDir, "backup");
-			File.WriteAllBytes(file, run.OutputBytes);
-			var reader = new DumpReader(file);
-			var messages = new List<string>();
-			MailMessage message;
-			while ((message = reader.ReadMessage()) != null)
-				messages.Add(message.UID + "|" + message.GetFolderName("/") + "|" + message.GetFlagsAsString() + "|" + Encoding.ASCII.GetString(message.BodyContent));
-			reader.Close();
-			return messages;
-		}
+		static List<string> ReadDump(Program run) => run.ReadDump()
+			.Select(m => m.UID + "|" + m.GetFolderName("/") + "|" + m.GetFlagsAsString() + "|" + Encoding.ASCII.GetString(m.BodyContent)).ToList();
 
 		[Fact]
 		public void RestoresDumpAndBacksItUpAgain()
