@@ -5,6 +5,7 @@
 using MailMigrator.Core;
 using MailMigrator.Core.Dumps;
 using MailMigrator.Core.Entities;
+using MailMigrator.Core.Entities.Utils;
 using MailMigrator.Core.Logging;
 using MailMigrator.Core.Progress.Restore;
 using MailMigrator.Core.Provider;
@@ -147,7 +148,7 @@ namespace MailMigrator
                     progress.SetRestored(restored, restoredLength);
                     if (message.HasUID)
                     {
-                        flags[message.UID] = message.GetFlagsAsString();
+                        flags[MailMessageFileUtils.GetValidFileNameUID(message)] = message.GetFlagsAsString();
                     }
                 }
             }
