@@ -1,6 +1,6 @@
 /*
  * A provider that stores dumped messages into a mailbox, lists the ids it already holds, and takes
- * the flags of the restored messages keyed by their UID.
+ * the flags of the restored messages keyed by the file name made from their UID (MailMessageFileUtils).
  */
 using MailMigrator.Core.Entities;
 using System.Collections.Specialized;
