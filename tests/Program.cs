@@ -18,7 +18,7 @@ namespace Tests
 
 		public static string Dir => Path.GetDirectoryName(new System.Uri(typeof(Program).Assembly.CodeBase).LocalPath);
 
-		public static Program Run(string exe, string[] args, string input, Encoding encoding = null, System.Collections.Generic.IDictionary<string, string> env = null)
+		public static Program Run(string exe, string[] args, string input, Encoding encoding = null, IDictionary<string, string> env = null)
 		{
 			var info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, exe) }.Concat(args).Select(Quote))) {
 				UseShellExecute = false,
@@ -26,7 +26,7 @@ namespace Tests
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
 			};
-			foreach (var pair in env ?? new System.Collections.Generic.Dictionary<string, string>())
+			foreach (var pair in env ?? new Dictionary<string, string>())
 				info.EnvironmentVariables[pair.Key] = pair.Value;
 			using (var process = Process.Start(info)) {
 				var error = process.StandardError.ReadToEndAsync();
