@@ -28,10 +28,11 @@ namespace Tests
 		}
 
 		[Fact]
-		public void WrongPasswordPrintsNothing()
+		public void WrongPasswordPrintsNothingAndFails()
 		{
 			var run = Program.Run("CryptoUtils.exe", new string[0], Encrypt("hello", "right") + "\nwrong\n", Encoding.UTF8);
-			Assert.True(run.ExitCode == 0, run.Error);
+			Assert.Equal(1, run.ExitCode);
+			Assert.NotEqual("", run.Error);
 			Assert.Equal("", run.Output);
 		}
 	}

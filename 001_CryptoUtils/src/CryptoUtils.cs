@@ -66,7 +66,11 @@ namespace CryptoUtils
             {
                 Console.WriteLine(Decrypt(Str, Password));
             }
-            catch { }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
+            }
         }
     }
 }
