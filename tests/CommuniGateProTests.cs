@@ -18,7 +18,7 @@ namespace Tests
 
 		public CommuniGateProTests()
 		{
-			Write("Settings/Main.settings", "{\n  DomainName = example.com;\n  ServerOSName = \"Linux\";\n  Limits = (1, 2);\n}\n");
+			Write("Settings/Main.settings", "{\n  QueuePath = \"C:\\\\Queue\\\\\";\n  DomainName = example.com;\n  ServerOSName = \"Linux\";\n  Limits = (1, 2);\n}\n");
 			Write("Accounts/alice.macnt/INBOX.mbox", "From ???@??? Mon Jan 01 10:00:00 2024\n" + Message("a1@example.com", "first")
 				+ "From ???@??? Mon Jan 01 11:00:00 2024\n" + Message("a2@example.com", "second"));
 			Write("Accounts/alice.macnt/Archive.folder/2023.mbox", "From ???@??? Sun Dec 31 10:00:00 2023\n" + Message("a3@example.com", "old"));

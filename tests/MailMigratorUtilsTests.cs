@@ -44,6 +44,14 @@ namespace Tests
 					Assert.True(reader.IsDBNull(reader.GetOrdinal("folder")));
 					Assert.False(reader.Read());
 				}
+				// Two columns of one name both count, and a boolean comes as the digit 0 or 1.
+				command.CommandText = "SELECT id = 2 AS b, id = 1 AS b FROM messages";
+				using (var reader = command.ExecuteReader()) {
+					Assert.True(reader.Read());
+					Assert.Equal(2, reader.FieldCount);
+					Assert.False(reader.GetBoolean(0));
+					Assert.True(reader.GetBoolean(1));
+				}
 			}
 		}
 

@@ -31,6 +31,10 @@ namespace MailMigrator.Core.Dumps
             string folder = ReadString();
             int flagsValue = ReadInt();
             byte[] contents = ReadBytes();
+            if (contents == null)
+            {
+                throw new EndOfStreamException("The dump ends in the middle of a message.");
+            }
 
             var message = new MailMessage(messageId, folder, (IMAPFlags)flagsValue, contents);
 

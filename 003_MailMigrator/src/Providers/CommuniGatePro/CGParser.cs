@@ -253,7 +253,11 @@ namespace MailMigrator.Providers.CommuniGatePro
 		{
 			if (base.IsCloseQuota(data, startposition, position))
 			{
-				if (data[position] == '"' && position > 0 && data[position - 1] == '\\')
+				// A quote after an odd run of backslashes is escaped; "\\" is an escaped backslash.
+				int backslashes = 0;
+				while (position - backslashes - 1 > startposition && data[position - backslashes - 1] == '\\')
+					backslashes++;
+				if (data[position] == '"' && backslashes % 2 == 1)
 					return false;
 				else
 					return true;

@@ -50,8 +50,8 @@ namespace MailMigrator.Utils.MySqlClient
 
 		public int FieldCount
         {
-			// Counts distinct column names, and _readLengths sizes each row by this count.
-			get { return _fieldsByName.Count; }
+			// Counts columns by position, so two columns of the same name both count.
+			get { return _fieldsByIndex.Count; }
 		}
 
 		public object this[string name]
@@ -116,8 +116,8 @@ namespace MailMigrator.Utils.MySqlClient
 
 		public bool GetBoolean(int i)
         {
-			// Parses with Boolean.Parse, so the column text must be a .NET boolean literal.
-			return Boolean.Parse(_getNotNullValue(i));
+			// The server sends a boolean as the digit 0 or 1; any other number is true too.
+			return Int64.Parse(_getNotNullValue(i)) != 0;
         }
 
 		public byte GetByte(int i)
@@ -300,7 +300,7 @@ namespace MailMigrator.Utils.MySqlClient
             if(IntPtr.Zero == ptr) {
                 throw new MySqlException(_connection._getErrorMessage(), _connection._getErrorCode());
             }
-            var lengths = new ulong[_fieldsByName.Count];
+            var lengths = new ulong[_fieldsByIndex.Count];
             int size = Marshal.SizeOf(typeof(IntPtr));
             for(int i = 0; i < lengths.Length; i++) {
                 // Each length is read as a pointer-sized value and widened to ulong.
