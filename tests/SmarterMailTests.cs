@@ -35,14 +35,14 @@ namespace Tests
 		Program Run(string job, string account, params string[] more) => Program.Run("MailMigrator.exe",
 			new[] { job, "--provider=smartermail", "--account=" + account, "--password=x" }.Concat(more).ToArray(), null, null, env);
 
-		static void WriteString(Stream s, byte[] bytes)
+		internal static void WriteString(Stream s, byte[] bytes)
 		{
 			s.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
 			s.Write(bytes, 0, bytes.Length);
 		}
 
 		static List<string> ReadDump(Program run) => run.ReadDump()
-			.Select(m => m.UID + "|" + m.GetFolderName("/") + "|" + m.GetFlagsAsString() + "|" + Encoding.ASCII.GetString(m.BodyContent)).ToList();
+			.Select(m => m.UID + "|" + m.GetFolderName("/") + "|" + m.GetFlagsAsString() + "|" + Encoding.UTF8.GetString(m.BodyContent)).ToList();
 
 		[Fact]
 		public void RestoresDumpAndBacksItUpAgain()
@@ -51,11 +51,11 @@ namespace Tests
 			using (var s = File.Create(dump)) {
 				// id, packed folder, flags (int), contents
 				foreach (var m in new[] { new object[] { "<a1@example.com>", "", IMAPFlags.None, Message("a1@example.com", "first") },
-					new object[] { "<a2@example.com>", "Work<?FolderDelimiter?>Projects", IMAPFlags.Seen | IMAPFlags.Flagged, Message("a2@example.com", "second") } }) {
+					new object[] { "<a2@example.com>", "Work<?FolderDelimiter?>Projects", IMAPFlags.Seen | IMAPFlags.Flagged, Message("a2@example.com", "zweite Grüße") } }) {
 					WriteString(s, Encoding.UTF8.GetBytes((string)m[0]));
 					WriteString(s, Encoding.UTF8.GetBytes((string)m[1]));
 					s.Write(BitConverter.GetBytes((int)(IMAPFlags)m[2]), 0, 4);
-					WriteString(s, Encoding.ASCII.GetBytes((string)m[3]));
+					WriteString(s, Encoding.UTF8.GetBytes((string)m[3]));
 				}
 			}
 			var restore = Run("--restore", "jo@example.com", "--dump=" + dump);
@@ -65,10 +65,10 @@ namespace Tests
 			Assert.Equal(new[] { "a1@example.com", "a2@example.com" }, ids.Output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(x => x));
 			// The backup names the first folder "Inbox", which GetFolderName gives as "".
 			Assert.Equal(new[] { "a1@example.com|||" + Message("a1@example.com", "first"),
-				"a2@example.com|Work/Projects|\\Seen \\Flagged|" + Message("a2@example.com", "second") }, ReadDump(Run("--backup", "jo@example.com")));
+				"a2@example.com|Work/Projects|\\Seen \\Flagged|" + Message("a2@example.com", "zweite Grüße") }, ReadDump(Run("--backup", "jo@example.com")));
 
 			File.WriteAllText(Path.Combine(baseDir, "exclude"), "a1@example.com\n");
-			Assert.Equal(new[] { "a2@example.com|Work/Projects|\\Seen \\Flagged|" + Message("a2@example.com", "second") },
+			Assert.Equal(new[] { "a2@example.com|Work/Projects|\\Seen \\Flagged|" + Message("a2@example.com", "zweite Grüße") },
 				ReadDump(Run("--backup", "jo@example.com", "--exclude-ids=" + Path.Combine(baseDir, "exclude"))));
 		}
 

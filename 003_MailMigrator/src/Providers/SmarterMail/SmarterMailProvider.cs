@@ -59,10 +59,9 @@ namespace MailMigrator.Providers.SmarterMail
             {
                 string imapFolder = GetMailboxFolderName(manager, m);
 
-                // index starts at 1 and is raised before each message, so a failure is logged
-                // under the message's 1-based position plus one, and the count logged below is
-                // index-1.
-                int index = 1;   // IMAP counts from one
+                // index is raised before each message, so a failure is logged under the
+                // message's 1-based position, as IMAP counts from one.
+                int index = 0;
                 foreach (object srcmsg in IterSmarterMailMessages(m))
                 {
                     try
@@ -77,15 +76,13 @@ namespace MailMigrator.Providers.SmarterMail
                     }
                 }
 
-                MailMigratorLogger.LogMessageCount(index-1, MailAccount);
-                // Errors are counted across all mailboxes, so after the first failure every later
-                // mailbox also ends with this exception once its messages are read. Messages in
-                // the same mailbox are still read first.
-                if (error > 0)
-                {
-                    throw new MailMigratorException(
-                        string.Format("Errors occured while reading messages for the account {0}.", MailAccount.UserNameWithDomain));
-                }
+                MailMigratorLogger.LogMessageCount(index, MailAccount);
+            }
+            // Errors are counted across all mailboxes and reported once every mailbox is read.
+            if (error > 0)
+            {
+                throw new MailMigratorException(
+                    string.Format("Errors occured while reading messages for the account {0}.", MailAccount.UserNameWithDomain));
             }
         }
 
@@ -128,9 +125,9 @@ namespace MailMigrator.Providers.SmarterMail
                     throw new MailMigratorAccountException(string.Format("Can't get mailbox '{0}'", folder));
             }
 
-            // The body is decoded as ASCII, so bytes above 127 turn into '?' in the stored text.
-            // The date is taken from that same text.
-            string msgtext = Encoding.ASCII.GetString(mailMessage.BodyContent, 0, mailMessage.BodyContent.Length);
+            // The body is decoded as UTF-8, as the backup writes it. The date is taken from that
+            // same text.
+            string msgtext = Encoding.UTF8.GetString(mailMessage.BodyContent, 0, mailMessage.BodyContent.Length);
             mbx.GetType().InvokeMember("AppendMessage",
                                        BindingFlags.InvokeMethod,
                                        null,
@@ -645,8 +642,9 @@ namespace MailMigrator.Providers.SmarterMail
             }
             catch (Exception)
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ExecutablePath, ProcessID FROM Win32_Process");
-                foreach (ManagementObject mngntObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ExecutablePath, ProcessID FROM Win32_Process"))
+                using (ManagementObjectCollection found = searcher.Get())
+                foreach (ManagementObject mngntObj in found)
                 {
                     object PId = mngntObj["ProcessID"];
                     object PPath = mngntObj["ExecutablePath"];
@@ -1197,16 +1195,15 @@ namespace MailMigrator.Providers.SmarterMail
             {
                 try
                 {
-                    // Both assignments also store into foldername, so if Path comes back null
-                    // foldername is null, and if RootDirectory is no longer than Path foldername
-                    // keeps the storage path rather than a folder name.
-                    string mailFolderFullName = foldername = smarterMailMailBox.GetType().InvokeMember("RootDirectory",
+                    // foldername is set only when RootDirectory is longer than Path, else it
+                    // stays null.
+                    string mailFolderFullName = smarterMailMailBox.GetType().InvokeMember("RootDirectory",
                         BindingFlags.GetProperty,
                         null,
                         smarterMailMailBox,
                         null) as string;
 
-                    string storagePath = foldername = smarterMailMailboxManagerObject.GetType().InvokeMember("Path",
+                    string storagePath = smarterMailMailboxManagerObject.GetType().InvokeMember("Path",
                         BindingFlags.GetProperty,
                         null,
                         smarterMailMailboxManagerObject,
