@@ -21,7 +21,8 @@ namespace Tests
 		{
 			Directory.CreateDirectory(Path.Combine(Dir, "mail"));
 			Process.Start("chmod", "-R 777 " + Dir).WaitForExit();
-			File.WriteAllText(Path.Combine(Dir, "users"), string.Concat(new[] { "src", "dst", "pop", "old", "new", "stop", "empty" }.Select(u => u + "@test.local:pw\n")));
+			File.WriteAllText(Path.Combine(Dir, "users"), string.Concat(new[] { "src", "dst", "pop", "old", "new", "stop", "empty" }.Select(u => u + "@test.local:pw\n"))
+				+ "full@test.local:pw::::::userdb_quota_rule=*:storage=1K\n");
 			File.WriteAllText(Path.Combine(Dir, "dovecot.conf"), File.ReadAllText(Path.Combine(Program.Dir, "dovecot", "dovecot.conf.in"))
 				.Replace("@DIR@", Dir).Replace("@IMAP_PORT@", ImapPort.ToString()).Replace("@POP3_PORT@", Pop3Port.ToString()));
 			process = Process.Start(new ProcessStartInfo("dovecot", "-F -c " + Path.Combine(Dir, "dovecot.conf")) { UseShellExecute = false });
@@ -124,6 +125,26 @@ namespace Tests
 			}
 			Assert.Equal("{\"current_restored_message_num\":null,\"restored_overall_messages_num\":3,\"restored_overall_messages_length\":"
 				+ new[] { "one", "two", "three" }.Sum(m => DovecotFixture.Message(m).Length) + "}", File.ReadAllText(Temp("progress.json")).Trim());
+		}
+
+		[Fact]
+		public void RestoresIntoInboxWhereTheFolderCannotBeCreatedAndFailsWhenTheServerRefusesAMessage()
+		{
+			// The server can't create "Bad/Name", and the last message is larger than the quota of full@test.local.
+			dovecot.Imap("full", "CREATE Work");
+			using (var s = File.Create(Temp("full.dump")))
+				foreach (var m in new[] { new[] { "first", "Work", "" }, new[] { "second", "Bad/Name", "" }, new[] { "big", "", new string('x', 2000) } }) {
+					SmarterMailTests.WriteString(s, Encoding.ASCII.GetBytes("<" + m[0] + "@test.local>"));
+					SmarterMailTests.WriteString(s, Encoding.ASCII.GetBytes(m[1]));
+					s.Write(BitConverter.GetBytes(0), 0, 4);
+					SmarterMailTests.WriteString(s, Encoding.ASCII.GetBytes(DovecotFixture.Message(m[0]) + m[2]));
+				}
+			var restore = Run("restore", "imap", "full", "--dump=" + Temp("full.dump"), "--timeout=10");
+			Assert.Equal(1, restore.ExitCode);
+			Assert.Contains("NO [OVERQUOTA]", restore.Error);
+			Assert.Contains("Body of first", Contents("full", "Work"));
+			Assert.DoesNotContain("Body of second", Contents("full", "Work"));
+			Assert.Contains("Body of second", Contents("full", "INBOX"));
 		}
 
 		[Fact]

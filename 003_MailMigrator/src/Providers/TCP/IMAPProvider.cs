@@ -88,8 +88,7 @@ namespace MailMigrator.Providers.TCP
 					date = "\"" + date + "\" ";
 				}
 
-				// When the folder can't be created, m_currentFolder keeps its previous value, so
-				// the APPEND below goes to whatever folder was selected last.
+				// When the folder can't be created, the APPEND below goes to INBOX.
 				try
 				{
 					m_currentFolder = FindOrCreateMapFolder(mailFolder, out resetFolders);
@@ -98,6 +97,7 @@ namespace MailMigrator.Providers.TCP
 				{
 					Logger.Warning(@"Cannot create IMAP folder '{0}' [{1}].", mailFolder, ex.Message);
 					mailFolder = "INBOX";
+					m_currentFolder = FindFolder(mailFolder);
 				}
 
 				if (flags != String.Empty)
@@ -109,8 +109,9 @@ namespace MailMigrator.Providers.TCP
 				// is computed with the same reader and the same ReadByteLine arguments. For
 				// example, rows of 40, 2 and 58 bytes announce {100}.
 				SendCommand(string.Format("APPEND {0} {1}{2}{{{3}}}", QuoteString(GetCurrentFolderName(true)), flags, date, GetMessageSize(mailMessage.BodyContent)));
-				// The continuation line is read and discarded whether or not it is a go-ahead. A
-				// timeout is only logged, so sending goes on even if the server stays silent.
+				// The continuation line is read and discarded unless it is the tagged reply that
+				// rejects the APPEND. A timeout is only logged, so sending goes on even if the
+				// server stays silent.
 				CheckGoAhead();
 
 				RFC822Reader bodyReader = new RFC822Reader(mailMessage.BodyContent);
@@ -616,6 +617,10 @@ namespace MailMigrator.Providers.TCP
 				if (row.StartsWith("+ go ahead"))
 				{
 					return;
+				}
+				else if (row.StartsWith(CurrentCommand() + " "))
+				{
+					CheckAnswer(row, true, "Append message.");
 				}
 				else if (m_lastGoAhead == null || m_lastGoAhead != row)
 				{

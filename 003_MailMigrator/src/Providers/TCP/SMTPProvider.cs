@@ -56,12 +56,11 @@ namespace MailMigrator.Providers.TCP
 
             // Unbalanced or reversed angle brackets make the sender unusable, so it is cleared and
             // replaced by the account address below.
-            if ((iA >= 0 && iZ < 0) || (iZ > 0 && iA < 0) || iA >= iZ)
+            if ((iA >= 0 && iZ < 0) || (iZ > 0 && iA < 0) || iA > iZ)
             {
                 from = String.Empty;
             }
-
-            if (iA >= 0 && iZ > 0)
+            else if (iA >= 0 && iZ > 0)
             {
                 from = from.Substring(iA + 1, iZ - iA - 1);
             }

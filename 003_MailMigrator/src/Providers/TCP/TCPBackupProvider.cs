@@ -190,8 +190,8 @@ namespace MailMigrator.Providers.TCP
                     MailMigratorLogger.LogMessageBackupFailed(i, LoginAccount, ex);
 
                     // Despite its name, IsFatalConnectionException is true for everything except
-                    // connect and timeout errors. Those two are rethrown at once; an account error
-                    // stops the loop; any other error is counted and reading continues.
+                    // connect and timeout errors. Those two and an account error are rethrown at
+                    // once; any other error is counted and reading continues.
                     if (!IsFatalConnectionException(ex))
                     {
                         throw;
@@ -199,7 +199,7 @@ namespace MailMigrator.Providers.TCP
 
                     if (ex is MailMigratorAccountException)
                     {
-                        break;
+                        throw;
                     }
 
                     ++failedCount;

@@ -114,6 +114,10 @@ namespace MailMigrator.Providers.TCP
 			}
 			catch (Exception E)
 			{
+				if (m_tcpClient != null)
+				{
+					m_tcpClient.Close();
+				}
 				m_tcpClient = null;
 				throw new MailMigratorConnectException(string.Format("Can not connect to {0}:{1}.", HostName, Port), E);
 			}
@@ -249,7 +253,7 @@ namespace MailMigrator.Providers.TCP
 			// From Socket
 			ReadSocket(count);
 
-			len = ReadBytes(data, offset, count, Peek);
+			len = ReadBytes(data, offset, count == -1 ? count : c, Peek);
 			if (len < 0)
 			{
 				len = 0;
