@@ -265,7 +265,7 @@ namespace MailMigrator.Providers.IMail
                         UserInfo user = new UserInfo();
                         user.UserName = reader.GetString(0);
                         user.Password = reader.GetString(1);
-                        user.DomainDir = reader.GetString(3);
+                        user.DomainDir = reader.IsDBNull(3) ? null : reader.GetString(3);
 
                         if (user.DomainDir == null || user.DomainDir == string.Empty)
                         {

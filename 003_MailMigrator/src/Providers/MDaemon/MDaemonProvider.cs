@@ -165,10 +165,11 @@ namespace MailMigrator.Providers.MDaemon
                 }
                 catch (Exception ex)
                 {
-                    // A failure that escapes the folder walk is only logged. The message count is
-                    // still recorded, and only per-message errors counted in errorCount make the
-                    // backup throw.
+                    // A failure that escapes the folder walk, such as a folder that can't be
+                    // listed, is logged and counted, so the backup throws after the message count
+                    // is recorded.
                     Logger.Exception(ex);
+                    errorCount++;
                 }
 
                 MailMigratorLogger.LogMessageCount(msgCount, mailAccount);
@@ -355,15 +356,16 @@ namespace MailMigrator.Providers.MDaemon
             foreach (string dir in Directory.GetDirectories(path, "*.IMAP"))
             {
                 // At the root, and for a folder named "inbox" in any case, the child path is
-                // placed under INBOX. Deeper folders nest under the parent's path.
-                if (imapPath == null || string.Compare(Path.GetFileName(dir), "inbox", true) == 0)
+                // placed under INBOX. Deeper folders nest under the parent's path. The folder
+                // name is the directory name without its .IMAP suffix.
+                if (imapPath == null || string.Compare(Path.GetFileNameWithoutExtension(dir), "inbox", true) == 0)
                 {
-                    this.LoadMessages(MailAccount, Path.Combine("INBOX", Path.GetFileName(dir)), dumpWriter, dir, ref msgCount,
+                    this.LoadMessages(MailAccount, Path.Combine("INBOX", Path.GetFileNameWithoutExtension(dir)), dumpWriter, dir, ref msgCount,
                                             ref errCount, excludeMessageIds);
                 }
                 else
                 {
-                    this.LoadMessages(MailAccount, Path.Combine(imapPath, Path.GetFileName(dir)), dumpWriter, dir, ref msgCount,
+                    this.LoadMessages(MailAccount, Path.Combine(imapPath, Path.GetFileNameWithoutExtension(dir)), dumpWriter, dir, ref msgCount,
                                             ref errCount, excludeMessageIds);
                 }
             }

@@ -347,6 +347,9 @@ namespace MailMigrator.Providers.MailEnable
 			}
 			finally
 			{
+				// The original index goes back into place when the new one didn't get there.
+				if (File.Exists(path + ".old") && !File.Exists(path))
+					File.Move(path + ".old", path);
 				if (File.Exists(path + ".old"))
 					File.Delete(path + ".old");
 				if (File.Exists(path + ".new"))

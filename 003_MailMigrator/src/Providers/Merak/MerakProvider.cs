@@ -377,6 +377,7 @@ namespace MailMigrator.Providers.Merak
 				if (!(bool)returnValue)
 				{
 					success = false;
+					accountInstance = null;
 					object apiInstance = Activator.CreateInstance(apiClass);
 					int domainCount = (int)apiClass.InvokeMember("GetDomainCount", BindingFlags.InvokeMethod, null, apiInstance, null);
 					string tmpDomainName;

@@ -150,8 +150,8 @@ namespace MailMigrator.Providers.hMail4
 
 				Logger.Debug("Authenticate settings for hMail 4: {0}: ***hidden***", LoginName);
 
-				// A null result from Authenticate is treated as failure, but that exception and
-				// COM errors are both swallowed below, so initialization never fails here.
+				// A null result from Authenticate fails initialization; COM errors are only logged
+				// below.
 				if(mailApp.GetType()
 		               .InvokeMember("Authenticate", BindingFlags.InvokeMethod, null, mailApp, new object[] {LoginName, LoginPassword}) == null)
 				{
@@ -160,6 +160,10 @@ namespace MailMigrator.Providers.hMail4
 			}
 	        catch (Exception ex)
 	        {
+				if (ex is MailMigratorConnectException)
+				{
+					throw;
+				}
 				if (ex is COMException)
 				{
 					Logger.Debug("hMail4srvprovider::authenticate: {0}", ex.Message);

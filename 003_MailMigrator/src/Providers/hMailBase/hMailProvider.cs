@@ -604,11 +604,12 @@ namespace MailMigrator.Providers.hMailBase
                 else
                 {
                     // For SQL Server CE the file is <databasefolder>\<database>.sdf built from the
-                    // INI; note that this branch also reassigns databaseName from the INI.
+                    // INI folder and the database name, which a given database name parameter
+                    // overrides.
                     string directory = IniFile.GetStringFromIniFile("Directories", "databasefolder", string.Empty, hmailPath);
                     if (directory != null)
                     {
-                        databaseName = IniFile.GetStringFromIniFile("Database", "database", string.Empty, hmailPath);
+                        databaseName = GetParameters().GetParameterValue(HMAIL_DATABASE_NAME_PARAMETER) ?? IniFile.GetStringFromIniFile("Database", "database", string.Empty, hmailPath);
                         databaseFile = directory + @"\" + databaseName + ".sdf";
                     }
                 }
@@ -744,7 +745,9 @@ namespace MailMigrator.Providers.hMailBase
                                 parentIds.Add(folderid, dataReader.GetInt32(folder_parent_id_col));
                             }
 
-                            // fix folders
+                            // fix folders from the names as read, so a parent already expanded is
+                            // not prepended twice
+                            Hashtable names = (Hashtable)imapFolders.Clone();
                             foreach (int i in parentIds.Keys)
                             {
                                 // Walks up the ancestors and prepends each parent name, stopping
@@ -758,11 +761,11 @@ namespace MailMigrator.Providers.hMailBase
                                     // leading backslash is added.
                                     if (imapFolders[i].ToString() == string.Empty)
                                     {
-                                        imapFolders[i] = imapFolders[parentId].ToString();
+                                        imapFolders[i] = names[parentId].ToString();
                                     }
                                     else
                                     {
-                                        imapFolders[i] = imapFolders[parentId].ToString() + @"\" + imapFolders[i].ToString();
+                                        imapFolders[i] = names[parentId].ToString() + @"\" + imapFolders[i].ToString();
                                     }
                                     // Extra exit for a parent that has a name but no parent entry;
                                     // otherwise the walk moves one level up.
