@@ -605,9 +605,9 @@ namespace MailMigrator.Providers.TCP
 		}
 
 		/// <summary>
-		/// Consumes the continuation line after an APPEND literal announcement. An unexpected reply
-		/// is logged only when it differs from the one logged last, so repeated replies don't fill
-		/// the log.
+		/// Consumes the continuation line after an APPEND literal announcement. A tagged reply
+		/// refusing the APPEND throws. Any other unexpected reply is logged only when it differs
+		/// from the one logged last, so repeated replies don't fill the log.
 		/// </summary>
 		private void CheckGoAhead()
 		{
