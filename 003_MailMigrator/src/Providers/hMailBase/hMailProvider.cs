@@ -604,12 +604,10 @@ namespace MailMigrator.Providers.hMailBase
                 else
                 {
                     // For SQL Server CE the file is <databasefolder>\<database>.sdf built from the
-                    // INI folder and the database name, which a given database name parameter
-                    // overrides.
+                    // INI folder and the database name found above.
                     string directory = IniFile.GetStringFromIniFile("Directories", "databasefolder", string.Empty, hmailPath);
                     if (directory != null)
                     {
-                        databaseName = GetParameters().GetParameterValue(HMAIL_DATABASE_NAME_PARAMETER) ?? IniFile.GetStringFromIniFile("Database", "database", string.Empty, hmailPath);
                         databaseFile = directory + @"\" + databaseName + ".sdf";
                     }
                 }
