@@ -59,12 +59,12 @@ namespace CryptoUtils
 
         public static void Main()
         {
-            string Str = Console.ReadLine();
+            string EncryptedData = Console.ReadLine();
             string Password = Console.ReadLine();
 
             try
             {
-                Console.WriteLine(Decrypt(Str, Password));
+                Console.WriteLine(Decrypt(EncryptedData, Password));
             }
             catch (Exception e)
             {

@@ -50,17 +50,17 @@ namespace HelmMigrator.Helm3Dumpers
 			foreach (CDomain domain in CDomain.Search()) {
 				if (!In(domains, domain.Name) && !In(clients, domain.ClientName) && !In(resellers, domain.ResellerName))
 					continue;
-				XElement d = new XElement("domain", new XAttribute("name", domain.Name),
+				XElement domainElement = new XElement("domain", new XAttribute("name", domain.Name),
 					Attr("client", domain.ClientName), Attr("reseller", domain.ResellerName));
 				foreach (ServiceType type in Enum.GetValues(typeof(ServiceType))) {
 					foreach (CService service in CService.SearchByDomain(domain.Id, type)) {
-						d.Add(new XElement("service", new XAttribute("type", type), Attr("server-ip", service.ServerIpAddress),
+						domainElement.Add(new XElement("service", new XAttribute("type", type), Attr("server-ip", service.ServerIpAddress),
 							Attr("web-root", service.RootWebDirectory), Attr("interface", service.InterfaceName)));
 					}
 				}
-				d.Add(new XElement("disk-usage", new XAttribute("system-user", domain.SystemUserId),
+				domainElement.Add(new XElement("disk-usage", new XAttribute("system-user", domain.SystemUserId),
 					CDiskSpace.SearchByDomain(domain.Id, domain.SystemUserId)));
-				dump.Add(d);
+				dump.Add(domainElement);
 			}
 			new XDocument(dump).Save(Path.Combine(desc.m_RemoteNativeDumpDirectory, DumpFileName));
 		}
