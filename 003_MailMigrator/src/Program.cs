@@ -132,7 +132,7 @@ namespace MailMigrator
         {
             MailAccount account = GetAccount(argParser);
             DumpReader dumpReader = argParser.Contains("dump") ? new DumpReader(argParser.Get("dump")) : new DumpReader();
-            RestoreProgress progress = argParser.Contains("progress") ? (RestoreProgress)new RestoreProgressFile(argParser.Get("progress")) : new RestoreProgressEmpty();
+            RestoreProgress progress = argParser.Contains("progress") ? new RestoreProgressFile(argParser.Get("progress")) : new RestoreProgressEmpty();
             var stopMark = new StopMark(argParser.Contains("stop-mark") ? argParser.Get("stop-mark") : null);
             var flags = new StringDictionary();
             int restored = 0;

@@ -25,7 +25,6 @@ namespace MailMigrator.Detectors
 
         protected string GetMailProviderString()
         {
-            string mailProvider = String.Empty;
             string mailProviderDLL = GetMailProviderDLL();
 
             // find the mail provider (e.g qmail)

@@ -16,10 +16,10 @@ namespace MailMigrator.Detectors
 
         public IBackupProvider Detect()
         {
-            IBackupProvider IMAPProvider = ProviderFactory.Provider_IMAP;
-            SetProviderParameters(IMAPProvider);
-            IMAPProvider.Start();
-            return IMAPProvider;
+            IBackupProvider imapProvider = ProviderFactory.Provider_IMAP;
+            SetProviderParameters(imapProvider);
+            imapProvider.Start();
+            return imapProvider;
         }
 
         public bool IsApplicable()

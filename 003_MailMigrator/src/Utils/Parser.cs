@@ -38,15 +38,15 @@ namespace MailMigrator.Utils
                 else
                 {
                     int start = m_position++;
-                    if (IsOpenQuota(m_data, start))
+                    if (IsOpenQuote(m_data, start))
                     {
-                        while (m_position < m_data.Length && !IsCloseQuota(m_data, start, m_position++))
+                        while (m_position < m_data.Length && !IsCloseQuote(m_data, start, m_position++))
                             ;
                     }
                     else if (!IsWordDelimiter(m_data, start))
                     {
                         while (m_position < m_data.Length && !char.IsWhiteSpace(m_data[m_position])
-                            && !IsWordDelimiter(m_data, m_position) && !IsOpenQuota(m_data, m_position))
+                            && !IsWordDelimiter(m_data, m_position) && !IsOpenQuote(m_data, m_position))
                             m_position++;
                     }
                     return m_data.Substring(start, m_position - start);
@@ -55,12 +55,12 @@ namespace MailMigrator.Utils
             return null;
         }
 
-        protected virtual bool IsOpenQuota(string data, int position)
+        protected virtual bool IsOpenQuote(string data, int position)
         {
             return data[position] == '"';
         }
 
-        protected virtual bool IsCloseQuota(string data, int startposition, int position)
+        protected virtual bool IsCloseQuote(string data, int startposition, int position)
         {
             return position > startposition && data[position] == data[startposition];
         }

@@ -36,9 +36,7 @@ namespace MailMigrator.Core.Dumps
                 throw new EndOfStreamException("The dump ends in the middle of a message.");
             }
 
-            var message = new MailMessage(messageId, folder, (IMAPFlags)flagsValue, contents);
-
-            return message;
+            return new MailMessage(messageId, folder, (IMAPFlags)flagsValue, contents);
         }
 
         public void Close()
@@ -78,8 +76,7 @@ namespace MailMigrator.Core.Dumps
             {
                 return null;
             }
-            var bytes = this.inStream.ReadExactly(length);
-            return bytes;
+            return this.inStream.ReadExactly(length);
         }
     }
 }

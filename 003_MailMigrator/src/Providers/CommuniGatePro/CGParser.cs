@@ -236,9 +236,9 @@ namespace MailMigrator.Providers.CommuniGatePro
 			return res;
 		}
 
-		protected override bool IsOpenQuota(string data, int position)
+		protected override bool IsOpenQuote(string data, int position)
 		{
-			if (base.IsOpenQuota(data, position))
+			if (base.IsOpenQuote(data, position))
 			{
 				// A quote right after a backslash is escaped and doesn't open or close a string.
 				if (data[position] == '"' && position > 0 && data[position - 1] == '\\')
@@ -249,9 +249,9 @@ namespace MailMigrator.Providers.CommuniGatePro
 			return false;
 		}
 
-		protected override bool IsCloseQuota(string data, int startposition, int position)
+		protected override bool IsCloseQuote(string data, int startposition, int position)
 		{
-			if (base.IsCloseQuota(data, startposition, position))
+			if (base.IsCloseQuote(data, startposition, position))
 			{
 				// A quote after an odd run of backslashes is escaped; "\\" is an escaped backslash.
 				int backslashes = 0;
