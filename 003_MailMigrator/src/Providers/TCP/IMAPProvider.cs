@@ -148,10 +148,10 @@ namespace MailMigrator.Providers.TCP
 		public long GetMessageSize(byte[] bodyContent)
 		{
 			long Result = 0;
-			RFC822Reader m_bodyReader = new RFC822Reader(bodyContent);
-			m_bodyReader.BeginRead();
+			RFC822Reader bodyReader = new RFC822Reader(bodyContent);
+			bodyReader.BeginRead();
 			byte[] row;
-			while ((row = m_bodyReader.ReadByteLine(true, false, false)) != null)
+			while ((row = bodyReader.ReadByteLine(true, false, false)) != null)
 			{
 				Result += row.Length;
 			}
@@ -242,12 +242,12 @@ namespace MailMigrator.Providers.TCP
 				Logger.Debug("IMAP4MailClient::DoGetMessagesCount() UTF-7 encoding: {0}", e.ToString());
 			}
 
-			string[] answSrt = ReadAnswers("Select folder failed.");
-			for (int i = 0; i < answSrt.Length; i++)
+			string[] answers = ReadAnswers("Select folder failed.");
+			for (int i = 0; i < answers.Length; i++)
 			{
-				if (answSrt[i].IndexOf("EXISTS") > 0 && answSrt[i][0] == '*')
+				if (answers[i].IndexOf("EXISTS") > 0 && answers[i][0] == '*')
 				{
-					return int.Parse(answSrt[i].Replace('*', ' ').Replace("EXISTS", string.Empty).Trim());
+					return int.Parse(answers[i].Replace('*', ' ').Replace("EXISTS", string.Empty).Trim());
 				}
 			}
 			throw new MailMigratorException("Can not determine message count");
@@ -366,21 +366,21 @@ namespace MailMigrator.Providers.TCP
 					try
 					{
 						string RowSt = new string(Encoding.ASCII.GetChars(buf));
-						int flgPos = RowSt.IndexOf("FLAGS", 0, (int)RowSt.Length);
+						int flgPos = RowSt.IndexOf("FLAGS", 0, RowSt.Length);
 						if (flgPos >= 0)
 						{
 							// Scans forward from FLAGS to the opening parenthesis and then to the
 							// closing one. The substring keeps the '(' but not the ')'.
 							for (; (flgPos < RowSt.Length) && (RowSt[flgPos] != '('); flgPos++) ;
-							int flgPos_b = flgPos;
+							int flagsStart = flgPos;
 							for (; (flgPos < RowSt.Length) && (RowSt[flgPos] != ')'); flgPos++) ;
 							// When no ')' is found, flgPos equals the string length and this index
 							// throws. The catch below turns that into a debug message, and the
 							// flags stay None.
 							if ((RowSt[flgPos] == ')') &&
-								(flgPos_b < flgPos))
+								(flagsStart < flgPos))
 							{
-								RowFlags = IMAPFlagsUtils.FlagsFromString(RowSt.Substring(flgPos_b, flgPos - flgPos_b));
+								RowFlags = IMAPFlagsUtils.FlagsFromString(RowSt.Substring(flagsStart, flgPos - flagsStart));
 							}
 							Logger.Debug("Message Flags={0}", RowFlags.ToString());
 						}
@@ -388,10 +388,10 @@ namespace MailMigrator.Providers.TCP
 						// The size is the first run of digits after "RFC822", or after "BODY" when
 						// the server answers with a BODY[] item. For example, "RFC822 {2048}"
 						// gives 2048.
-						flgPos = RowSt.IndexOf("RFC822", 0, (int)RowSt.Length);
+						flgPos = RowSt.IndexOf("RFC822", 0, RowSt.Length);
 						if (flgPos < 0)
 						{
-							flgPos = RowSt.IndexOf("BODY", 0, (int)RowSt.Length);
+							flgPos = RowSt.IndexOf("BODY", 0, RowSt.Length);
 						}
 						else
 						{
@@ -400,15 +400,15 @@ namespace MailMigrator.Providers.TCP
 						if (flgPos > 0)
 						{
 							string szString = string.Empty;
-							bool sz_b = false;
+							bool digitsFound = false;
 							for (; flgPos < RowSt.Length; flgPos++)
 							{
 								if (char.IsNumber(RowSt, flgPos))
 								{
-									sz_b = true;
+									digitsFound = true;
 									szString += RowSt[flgPos];
 								}
-								else if (sz_b)
+								else if (digitsFound)
 								{
 									MessageSize = int.Parse(szString);
 									Logger.Debug("Message Len={0}", MessageSize.ToString());
@@ -461,7 +461,7 @@ namespace MailMigrator.Providers.TCP
 
 					// 0x29 is ')'. Each line keeps its CRLF here, so ")" is the third byte from
 					// the end.
-					if ((buf.Length >= 3) && (buf[buf.Length - 3] == (byte)0x29))
+					if ((buf.Length >= 3) && (buf[buf.Length - 3] == 0x29))
 					{
 						InMessageEnd = true;
 					}

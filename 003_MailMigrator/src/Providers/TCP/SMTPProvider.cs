@@ -21,7 +21,7 @@ namespace MailMigrator.Providers.TCP
         const string A_551 = "551";
 
         public SMTPProvider()
-            : base("localhost", 25)
+            : base("localhost", MailMigrator.Providers.TCP.TCPClient.STDPORT_SMTP)
         {
         }
 
@@ -41,7 +41,7 @@ namespace MailMigrator.Providers.TCP
         /// </summary>
         public void DoRestoreMessage(MailAccount mailAccount, MailMessage mailMessage)
         {
-            if (CheckAccount(mailAccount) == false)
+            if (!CheckAccount(mailAccount))
             {
                 throw new MailMigratorAccountException("CheckAccount failed");
             }
@@ -137,7 +137,7 @@ namespace MailMigrator.Providers.TCP
 
             // The BeginRead handle must be passed to EndRead even if sending fails, hence the
             // finally.
-            int iId = reader.BeginRead();
+            int readId = reader.BeginRead();
 
             try
             {
@@ -149,7 +149,7 @@ namespace MailMigrator.Providers.TCP
             }
             finally
             {
-                reader.EndRead(iId);
+                reader.EndRead(readId);
             }
 
             // A line holding only a dot ends the message body; the server then answers 250 when it
@@ -239,7 +239,7 @@ namespace MailMigrator.Providers.TCP
         /// </summary>
         private bool DoCheckAccount(MailAccount MailAccount)
         {
-            if (Connected == true)
+            if (Connected)
             {
                 try
                 {

@@ -200,16 +200,16 @@ namespace MailMigrator.Providers.TCP
 		public int ReadBytes(byte[] data, int offset, int count, bool Peek)
 		{
 			int Result = 0;
-			int c = count;
-			if (c < 0)
+			int remaining = count;
+			if (remaining < 0)
 			{
 				if (data == null)
 				{
-					c = m_bufferPosition;
+					remaining = m_bufferPosition;
 				}
 				else
 				{
-					c = data.Length - offset;
+					remaining = data.Length - offset;
 				}
 			}
 
@@ -219,7 +219,7 @@ namespace MailMigrator.Providers.TCP
 
 			if (m_bufferPosition > 0)
 			{
-				len = c;
+				len = remaining;
 				if (m_bufferPosition < len)
 				{
 					len = m_bufferPosition;
@@ -229,7 +229,7 @@ namespace MailMigrator.Providers.TCP
 				{
 					Array.Copy(m_buffer, 0, data, offset, len);
 				}
-				c -= len;
+				remaining -= len;
 				offset += len;
 				Result += len;
 
@@ -244,7 +244,7 @@ namespace MailMigrator.Providers.TCP
 					}
 				}
 				if ((count == -1) ||
-					  (c <= 0))
+					  (remaining <= 0))
 				{
 					return Result;
 				}
@@ -253,7 +253,7 @@ namespace MailMigrator.Providers.TCP
 			// From Socket
 			ReadSocket(count);
 
-			len = ReadBytes(data, offset, count == -1 ? count : c, Peek);
+			len = ReadBytes(data, offset, count == -1 ? count : remaining, Peek);
 			if (len < 0)
 			{
 				len = 0;
@@ -275,22 +275,22 @@ namespace MailMigrator.Providers.TCP
 				{
 					m_buffer = new byte[m_reciveBufferSize];
 				}
-				int c = count;
-				if ((c == -1) ||
-					  (c > m_buffer.Length - m_bufferPosition))
+				int remaining = count;
+				if ((remaining == -1) ||
+					  (remaining > m_buffer.Length - m_bufferPosition))
 				{
-					c = m_buffer.Length - m_bufferPosition;
+					remaining = m_buffer.Length - m_bufferPosition;
 				}
 				int TimeOutCount = 0;
 				while (true)
 				{
 					if (m_tcpClient.GetStream().DataAvailable)
 					{
-						int rc = m_tcpClient.GetStream().Read(m_buffer, m_bufferPosition, c);
-						c -= rc;
+						int rc = m_tcpClient.GetStream().Read(m_buffer, m_bufferPosition, remaining);
+						remaining -= rc;
 						m_bufferPosition += rc;
 						if ((count == -1) ||
-							 (c <= 0))
+							 (remaining <= 0))
 						{
 							return;
 						}

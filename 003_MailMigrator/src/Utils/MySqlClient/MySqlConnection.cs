@@ -244,8 +244,7 @@ namespace MailMigrator.Utils.MySqlClient
         {
             // Reports the error of the most recent native call on this handle, so it must be read
             // before the next native call.
-            var code = mysql_errno(_getHandle());
-            return code;
+            return mysql_errno(_getHandle());
         }
 
         internal string _getErrorMessage()
