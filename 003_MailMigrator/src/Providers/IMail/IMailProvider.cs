@@ -173,7 +173,7 @@ namespace MailMigrator.Providers.IMail
         {
             public string UserName;
             public string Password;
-            public string DomainDir;
+            public string UserDir;
         }
 
         /// <summary>
@@ -265,11 +265,11 @@ namespace MailMigrator.Providers.IMail
                         UserInfo user = new UserInfo();
                         user.UserName = reader.GetString(0);
                         user.Password = reader.GetString(1);
-                        user.DomainDir = reader.IsDBNull(3) ? null : reader.GetString(3);
+                        user.UserDir = reader.IsDBNull(3) ? null : reader.GetString(3);
 
-                        if (user.DomainDir == null || user.DomainDir == string.Empty)
+                        if (user.UserDir == null || user.UserDir == string.Empty)
                         {
-                            user.DomainDir = this.GetDefaultUserDir(MailAccount);
+                            user.UserDir = this.GetDefaultUserDir(MailAccount);
                         }
 
                         return user;
@@ -284,9 +284,9 @@ namespace MailMigrator.Providers.IMail
             return null;
         }
 
-        private int ReadFlagValue(RegistryKey IMail)
+        private int ReadFlagValue(RegistryKey domainKey)
         {
-            Object val = IMail.GetValue("Flags");
+            Object val = domainKey.GetValue("Flags");
             int Flags = 0;
 
             if (val != null)
@@ -306,11 +306,11 @@ namespace MailMigrator.Providers.IMail
         /// <param name="dumpWriter">Dump writer</param>
         public void DoBackupMessages(MailAccount mailAccount, IDumpWriter dumpWriter, MessageIDList excludeMessageIds)
         {
-            using (RegistryKey IMail = Registry.LocalMachine.OpenSubKey(this.GetDomainRegPath(mailAccount.DomainName)))
+            using (RegistryKey domainKey = Registry.LocalMachine.OpenSubKey(this.GetDomainRegPath(mailAccount.DomainName)))
             {
-                if (IMail != null)
+                if (domainKey != null)
                 {
-                    int Flags = this.ReadFlagValue(IMail);
+                    int Flags = this.ReadFlagValue(domainKey);
                     String UserPath = string.Empty;
                     // Only a masked flag value of exactly 0x20 reads the user from the ODBC table.
                     // Any other value uses the registry TopDir path.
@@ -319,7 +319,7 @@ namespace MailMigrator.Providers.IMail
                         UserInfo User = ReadUserFromOdbc(mailAccount);
                         if (User != null)
                         {
-                            UserPath = User.DomainDir;
+                            UserPath = User.UserDir;
                         }
                     }
                     else
@@ -386,7 +386,7 @@ namespace MailMigrator.Providers.IMail
                     using (FileStream UidReader = new FileStream(Path.ChangeExtension(MsgFileName, ".uid"), FileMode.Open, FileAccess.Read))
                     {
                         const int IndexCountSize = sizeof(int);
-                        byte[] br = new byte[IndexCountSize];
+                        byte[] countBytes = new byte[IndexCountSize];
 
                         // The index record size depends on the server's major version: 64 bytes
                         // from 10 up, otherwise 48.
@@ -394,9 +394,9 @@ namespace MailMigrator.Providers.IMail
 
                         // The file starts with a 4-byte record count. The records themselves take
                         // up the last count * recordSize bytes of the file.
-                        UidReader.Read(br, 0, br.Length);
+                        UidReader.Read(countBytes, 0, countBytes.Length);
 
-                        int count = BitConverter.ToInt32(br, 0);
+                        int count = BitConverter.ToInt32(countBytes, 0);
 
                         if (count >= 0)
                         {
@@ -418,8 +418,8 @@ namespace MailMigrator.Providers.IMail
                             using (FileStream MsgReader = new FileStream(MsgFileName, FileMode.Open, FileAccess.Read))
                             {
                                 byte[] buf = new byte[recordSize];
-                                int l = UidReader.Read(buf, 0, buf.Length);
-                                while (l == buf.Length)
+                                int bytesRead = UidReader.Read(buf, 0, buf.Length);
+                                while (bytesRead == buf.Length)
                                 {
                                     try
                                     {
@@ -434,8 +434,8 @@ namespace MailMigrator.Providers.IMail
                                         // A message's length is the next record's offset minus its
                                         // own, so the next record is read ahead here. The loop
                                         // continues with the record read here.
-                                        l = UidReader.Read(buf, 0, buf.Length);
-                                        if (l == buf.Length)
+                                        bytesRead = UidReader.Read(buf, 0, buf.Length);
+                                        if (bytesRead == buf.Length)
                                         {
                                             MessageLength = BitConverter.ToInt32(buf, 4) - offset;
                                         }
@@ -453,13 +453,13 @@ namespace MailMigrator.Providers.IMail
                                             MsgCount++;
                                             MsgReader.Position = offset;
                                             byte[] Body = new byte[MessageLength];
-                                            int ll = MsgReader.Read(Body, 0, Body.Length);
+                                            int bodyRead = MsgReader.Read(Body, 0, Body.Length);
 
                                             IMAPFlags iFlags = IntToMailMessageFlags(flags);
 
                                             // The content is trimmed to the bytes actually read,
                                             // in case the .mbx is shorter than the index says.
-                                            byte[] messageContent = new System.IO.MemoryStream(Body, 0, ll).ToArray();
+                                            byte[] messageContent = new System.IO.MemoryStream(Body, 0, bodyRead).ToArray();
                                             var messageID = MailMessageUtils.GetNormalizedMessageID(messageContent);
 
                                             if (!excludeMessageIds.ContainsId(messageID))
@@ -472,24 +472,24 @@ namespace MailMigrator.Providers.IMail
                                             Logger.Debug("Invalid message len. Index={0}, Uid={1}, offset={2}, size={3}", Index, uid, offset, MessageLength);
                                         }
                                     }
-                                    catch (Exception ex0)
+                                    catch (Exception ex)
                                     {
                                         // A bad record counts as one error, and reading goes on
                                         // with the record already read ahead.
                                         ErrCount += 1;
-                                        MailMigratorLogger.LogMessageBackupFailed(MsgCount, MailAccount, ex0);
+                                        MailMigratorLogger.LogMessageBackupFailed(MsgCount, MailAccount, ex);
                                     }
                                 }
                             }
                         }
                     }
                 }
-                catch (Exception ex0)
+                catch (Exception ex)
                 {
                     // A missing .uid or an unreadable index counts as a single error for the whole
                     // .mbx file.
                     ErrCount += 1;
-                    Logger.Exception(ex0);
+                    Logger.Exception(ex);
                 }
             }
 

@@ -55,14 +55,14 @@ namespace MailMigrator.Providers.SmarterMail
             // Managers are cached per user@domain for the provider's lifetime, so every call for
             // one account works on the same manager object.
             object manager = GetSmarterMailMailboxManagerObject(MailAccount);
-            foreach (object m in IterSmarterMailMailboxes(manager, MailAccount))
+            foreach (object mailbox in IterSmarterMailMailboxes(manager, MailAccount))
             {
-                string imapFolder = GetMailboxFolderName(manager, m);
+                string imapFolder = GetMailboxFolderName(manager, mailbox);
 
                 // index is raised before each message, so a failure is logged under the
                 // message's 1-based position, as IMAP counts from one.
                 int index = 0;
-                foreach (object srcmsg in IterSmarterMailMessages(m))
+                foreach (object srcmsg in IterSmarterMailMessages(mailbox))
                 {
                     try
                     {
@@ -233,9 +233,9 @@ namespace MailMigrator.Providers.SmarterMail
             object manager = GetSmarterMailMailboxManagerObject(mailAccount);
 
             // Messages without a Message-ID are left out of the list.
-            foreach (object m in IterSmarterMailMailboxes(manager, mailAccount))
+            foreach (object mailbox in IterSmarterMailMailboxes(manager, mailAccount))
             {
-                foreach (object srcmsg in IterSmarterMailMessages(m))
+                foreach (object srcmsg in IterSmarterMailMessages(mailbox))
                 {
                     string msgid = GetMessageId(srcmsg);
                     if (msgid != null)
@@ -317,35 +317,35 @@ namespace MailMigrator.Providers.SmarterMail
 
         private static Dictionary<MailMigrator.Core.Entities.IMAPFlags, string> m_smarterMailMessageFlags = new Dictionary<MailMigrator.Core.Entities.IMAPFlags, string>();
 
-        private static string m_assemblePath = null;
+        private static string m_assemblyPath = null;
         /// <summary>
         /// The first path found is cached for the whole process, so later calls with another folder
         /// still return it. A null result means no library was found and is not cached, so it is
         /// searched for again next time.
         /// </summary>
-        private static string GetSmarterMailTypeAssemble(string smpath)
+        private static string GetSmarterMailAssemblyPath(string smpath)
         {
-            if (m_assemblePath != null)
+            if (m_assemblyPath != null)
             {
-                return m_assemblePath;
+                return m_assemblyPath;
             }
 
             //Get Assembly with MailStore.dll
             if (File.Exists(Path.Combine(smpath, "MailStore.dll")))
             {
-                m_assemblePath = Path.Combine(smpath, "MailStore.dll");
+                m_assemblyPath = Path.Combine(smpath, "MailStore.dll");
             }
             else if (File.Exists(Path.Combine(smpath, "MailService.exe")))
             {
-                m_assemblePath = Path.Combine(smpath, "MailService.exe");
+                m_assemblyPath = Path.Combine(smpath, "MailService.exe");
             }
 
-            return m_assemblePath;
+            return m_assemblyPath;
         }
 
         private static bool LoadVersion(string smpath)
         {
-            string filepath = GetSmarterMailTypeAssemble(smpath);
+            string filepath = GetSmarterMailAssemblyPath(smpath);
 
             if (filepath != null)
             {
@@ -418,16 +418,16 @@ namespace MailMigrator.Providers.SmarterMail
                 try
                 {
                     // Smarter Mail 5.1.xxxx exists InstallPath to registry
-                    using (RegistryKey pKey = Registry.LocalMachine.OpenSubKey(SMARTER_PATH, false))
+                    using (RegistryKey smarterKey = Registry.LocalMachine.OpenSubKey(SMARTER_PATH, false))
                     {
-                        if (pKey != null)
+                        if (smarterKey != null)
                         {
-                            string pPath = (pKey.GetValue("InstallPath") as string);
-                            if (pPath != null && pPath != string.Empty && Directory.Exists(pPath))
+                            string installPath = (smarterKey.GetValue("InstallPath") as string);
+                            if (installPath != null && installPath != string.Empty && Directory.Exists(installPath))
                             {
                                 //Service directory
-                                pPath = Path.Combine(pPath, "Service");
-                                LoadVersion(pPath);
+                                installPath = Path.Combine(installPath, "Service");
+                                LoadVersion(installPath);
                             }
                         }
                     }
@@ -436,38 +436,38 @@ namespace MailMigrator.Providers.SmarterMail
                     // Each service's ImagePath is checked for MAILSERVICE.EXE; a match here can
                     // override the folder found from InstallPath, and its DisplayName becomes the
                     // service name used for the restart.
-                    using (RegistryKey pKey = Registry.LocalMachine.OpenSubKey(SERVICE_PATH, false))
+                    using (RegistryKey servicesKey = Registry.LocalMachine.OpenSubKey(SERVICE_PATH, false))
                     {
-                        if (pKey != null)
+                        if (servicesKey != null)
                         {
-                            foreach (string keyname in pKey.GetSubKeyNames())
+                            foreach (string keyname in servicesKey.GetSubKeyNames())
                             {
                                 try
                                 {
-                                    using (RegistryKey tKey = pKey.OpenSubKey(keyname, false))
+                                    using (RegistryKey serviceKey = servicesKey.OpenSubKey(keyname, false))
                                     {
-                                        if (tKey != null)
+                                        if (serviceKey != null)
                                         {
-                                            object path = tKey.GetValue("ImagePath");
-                                            string pPath = null;
-                                            if (path != null)
+                                            object value = serviceKey.GetValue("ImagePath");
+                                            string imagePath = null;
+                                            if (value != null)
                                             {
-                                                //strpath includes path and options on value "ImagePath"
-                                                pPath = path as string;
+                                                //imagePath includes path and options on value "ImagePath"
+                                                imagePath = value as string;
                                             }
 
-                                            if (pPath != null && pPath.ToUpper().IndexOf("MAILSERVICE.EXE") >= 0)
+                                            if (imagePath != null && imagePath.ToUpper().IndexOf("MAILSERVICE.EXE") >= 0)
                                             {
                                                 // ImagePath may be quoted and carry options, so
                                                 // quotes are removed before the directory is taken.
-                                                pPath = pPath.Replace("\"", string.Empty);
-                                                pPath = Path.GetDirectoryName(pPath);
-                                                if (pPath.Length > 0 && LoadVersion(pPath))
+                                                imagePath = imagePath.Replace("\"", string.Empty);
+                                                imagePath = Path.GetDirectoryName(imagePath);
+                                                if (imagePath.Length > 0 && LoadVersion(imagePath))
                                                 {
-                                                    path = tKey.GetValue("DisplayName");
-                                                    if (path != null)
+                                                    value = serviceKey.GetValue("DisplayName");
+                                                    if (value != null)
                                                     {
-                                                        m_serviceName = path as string;
+                                                        m_serviceName = value as string;
                                                     }
 
                                                     // The scan stops at the first service whose folder
@@ -583,16 +583,16 @@ namespace MailMigrator.Providers.SmarterMail
 
         private string GetDomainDir(string domain, List<SmDomainInfo> dirs)
         {
-            string inDomain = domain.ToLower();
+            string lowerDomain = domain.ToLower();
             // Disabled domains are stored with a ".disabled" suffix, so either form of the name
             // matches, ignoring case.
-            string inDomain2 = inDomain + ".disabled";
+            string disabledDomain = lowerDomain + ".disabled";
 
             if (dirs != null)
             {
                 for (int i = 0; i < dirs.Count; i++)
                 {
-                    if (dirs[i].Domain.ToLower() == inDomain || dirs[i].Domain.ToLower() == inDomain2)
+                    if (dirs[i].Domain.ToLower() == lowerDomain || dirs[i].Domain.ToLower() == disabledDomain)
                     {
                         return dirs[i].Directory;
                     }
@@ -635,28 +635,27 @@ namespace MailMigrator.Providers.SmarterMail
         {
             // MainModule can throw for processes of another bitness or with no access rights, so
             // the path is taken from WMI instead. An empty string means no path was found.
-            string pPath;
+            string path;
             try
             {
-                pPath = process.MainModule.FileName;
+                path = process.MainModule.FileName;
             }
             catch (Exception)
             {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ExecutablePath, ProcessID FROM Win32_Process"))
                 using (ManagementObjectCollection found = searcher.Get())
-                foreach (ManagementObject mngntObj in found)
+                foreach (ManagementObject wmiProcess in found)
                 {
-                    object PId = mngntObj["ProcessID"];
-                    object PPath = mngntObj["ExecutablePath"];
-                    if (PPath != null && PId.ToString() == process.Id.ToString())
+                    object processId = wmiProcess["ProcessID"];
+                    object executablePath = wmiProcess["ExecutablePath"];
+                    if (executablePath != null && processId.ToString() == process.Id.ToString())
                     {
-                        pPath = PPath.ToString();
-                        return pPath;
+                        return executablePath.ToString();
                     }
                 }
                 return "";
             }
-            return pPath;
+            return path;
         }
 
         private void CheckProvider()
@@ -670,7 +669,7 @@ namespace MailMigrator.Providers.SmarterMail
             // CheckProvider throws a connect exception when no mail root is known, before any
             // library load is tried.
             CheckProvider();
-            return AssemblyLoader.LoadAssembly(GetSmarterMailTypeAssemble(GetInstallDir())).GetType(name, true);
+            return AssemblyLoader.LoadAssembly(GetSmarterMailAssemblyPath(GetInstallDir())).GetType(name, true);
         }
 
         /// <summary>
@@ -678,55 +677,55 @@ namespace MailMigrator.Providers.SmarterMail
         /// null return means GetDomainsData gave nothing, which makes LoadDomainInfo try the newer
         /// API.
         /// </summary>
-        private List<SmDomainInfo> LoadDomainInfoOldApi(Type DomainDs)
+        private List<SmDomainInfo> LoadDomainInfoOldApi(Type dataManagerType)
         {
-            object DomainData_obj = DomainDs.InvokeMember("GetDomainsData",
-                                                          BindingFlags.InvokeMethod,
-                                                          null,
-                                                          DomainDs,
-                                                          null);
-            if (DomainData_obj != null)
+            object domainsData = dataManagerType.InvokeMember("GetDomainsData",
+                                                              BindingFlags.InvokeMethod,
+                                                              null,
+                                                              dataManagerType,
+                                                              null);
+            if (domainsData != null)
             {
                 List<SmDomainInfo> dirs = new List<SmDomainInfo>();
 
                 // Get Domain (DataSet)
-                object Tbs_obj = DomainData_obj.GetType().InvokeMember("Domain",
+                object domainTable = domainsData.GetType().InvokeMember("Domain",
                                                                         BindingFlags.GetProperty,
                                                                         null,
-                                                                        DomainData_obj,
+                                                                        domainsData,
                                                                         null);
-                if (Tbs_obj != null)
+                if (domainTable != null)
                 {
                     //GetRowCount
-                    int count = (int)Tbs_obj.GetType().InvokeMember("Count",
-                                                                     BindingFlags.GetProperty,
-                                                                     null,
-                                                                     Tbs_obj,
-                                                                     null);
+                    int count = (int)domainTable.GetType().InvokeMember("Count",
+                                                                        BindingFlags.GetProperty,
+                                                                        null,
+                                                                        domainTable,
+                                                                        null);
 
                     for (int i = 0; i < count; i++)
                     {
                         //GetRow
-                        object Tb_R_obj = Tbs_obj.GetType().InvokeMember("Item",
-                                                                          BindingFlags.GetProperty,
-                                                                          null,
-                                                                          Tbs_obj,
-                                                                          new object[] { i });
-                        if (Tb_R_obj != null)
+                        object row = domainTable.GetType().InvokeMember("Item",
+                                                                        BindingFlags.GetProperty,
+                                                                        null,
+                                                                        domainTable,
+                                                                        new object[] { i });
+                        if (row != null)
                         {
                             //GET Data
-                            SmDomainInfo sd = new SmDomainInfo(
-                                (string)Tb_R_obj.GetType().InvokeMember("name",
-                                                                        BindingFlags.GetProperty,
-                                                                        null,
-                                                                        Tb_R_obj,
-                                                                        null),
-                                (string)Tb_R_obj.GetType().InvokeMember("directory",
-                                                                        BindingFlags.GetProperty,
-                                                                        null,
-                                                                        Tb_R_obj,
-                                                                        null));
-                            dirs.Add(sd);
+                            SmDomainInfo domainInfo = new SmDomainInfo(
+                                (string)row.GetType().InvokeMember("name",
+                                                                   BindingFlags.GetProperty,
+                                                                   null,
+                                                                   row,
+                                                                   null),
+                                (string)row.GetType().InvokeMember("directory",
+                                                                   BindingFlags.GetProperty,
+                                                                   null,
+                                                                   row,
+                                                                   null));
+                            dirs.Add(domainInfo);
                         }
                         else
                         {
@@ -751,55 +750,55 @@ namespace MailMigrator.Providers.SmarterMail
         /// The newer API exposes name and directory as fields, not properties, so
         /// BindingFlags.GetField is used.
         /// </summary>
-        private List<SmDomainInfo> LoadDomainInfoNewApi(Type DomainDs)
+        private List<SmDomainInfo> LoadDomainInfoNewApi(Type dataManagerType)
         {
-            object DomainData_obj = DomainDs.InvokeMember("GetDomainList",
-                                                          BindingFlags.InvokeMethod,
-                                                          null,
-                                                          DomainDs,
-                                                          null);
-            if (DomainData_obj != null)
+            object domainsData = dataManagerType.InvokeMember("GetDomainList",
+                                                              BindingFlags.InvokeMethod,
+                                                              null,
+                                                              dataManagerType,
+                                                              null);
+            if (domainsData != null)
             {
                 List<SmDomainInfo> dirs = new List<SmDomainInfo>();
                 
                 // New API returns DomainsList type object
-                object Tbs_obj = DomainData_obj.GetType().InvokeMember("DomainsList",
+                object domainTable = domainsData.GetType().InvokeMember("DomainsList",
                                                                         BindingFlags.GetProperty,
                                                                         null,
-                                                                        DomainData_obj,
+                                                                        domainsData,
                                                                         null);
-                if (Tbs_obj != null)
+                if (domainTable != null)
                 {
                     //GetRowCount
-                    int count = (int)Tbs_obj.GetType().InvokeMember("Count",
-                                                                     BindingFlags.GetProperty,
-                                                                     null,
-                                                                     Tbs_obj,
-                                                                     null);
+                    int count = (int)domainTable.GetType().InvokeMember("Count",
+                                                                        BindingFlags.GetProperty,
+                                                                        null,
+                                                                        domainTable,
+                                                                        null);
 
                     for (int i = 0; i < count; i++)
                     {
                         //GetRow
-                        object Tb_R_obj = Tbs_obj.GetType().InvokeMember("Item",
-                                                                          BindingFlags.GetProperty,
-                                                                          null,
-                                                                          Tbs_obj,
-                                                                          new object[] { i });
-                        if (Tb_R_obj != null)
+                        object row = domainTable.GetType().InvokeMember("Item",
+                                                                        BindingFlags.GetProperty,
+                                                                        null,
+                                                                        domainTable,
+                                                                        new object[] { i });
+                        if (row != null)
                         {
                             //GET Data
-                            SmDomainInfo sd = new SmDomainInfo(
-                                (string)Tb_R_obj.GetType().InvokeMember("name",
-                                                                        BindingFlags.GetField,
-                                                                        null,
-                                                                        Tb_R_obj,
-                                                                        null),
-                                (string)Tb_R_obj.GetType().InvokeMember("directory",
-                                                                        BindingFlags.GetField,
-                                                                        null,
-                                                                        Tb_R_obj,
-                                                                        null));
-                            dirs.Add(sd);
+                            SmDomainInfo domainInfo = new SmDomainInfo(
+                                (string)row.GetType().InvokeMember("name",
+                                                                   BindingFlags.GetField,
+                                                                   null,
+                                                                   row,
+                                                                   null),
+                                (string)row.GetType().InvokeMember("directory",
+                                                                   BindingFlags.GetField,
+                                                                   null,
+                                                                   row,
+                                                                   null));
+                            dirs.Add(domainInfo);
                         }
                         else
                         {
@@ -829,14 +828,14 @@ namespace MailMigrator.Providers.SmarterMail
         {
             try
             {
-                Type DomainDs = GetSmarterMailType(m_smarterMailNamespace + ".DataManager");
+                Type dataManagerType = GetSmarterMailType(m_smarterMailNamespace + ".DataManager");
                 MemberAccessException oldApiErr = null;
                 MemberAccessException newApiErr = null;
                 Exception oldApiOther = null;
                 Exception newApiOther = null;
                 try
                 {
-                    List<SmDomainInfo> dirs = LoadDomainInfoOldApi(DomainDs);
+                    List<SmDomainInfo> dirs = LoadDomainInfoOldApi(dataManagerType);
                     if (dirs != null)
                     {
                         return dirs;
@@ -854,7 +853,7 @@ namespace MailMigrator.Providers.SmarterMail
                 // fallback to new API
                 try
                 {
-                    List<SmDomainInfo> dirs = LoadDomainInfoNewApi(DomainDs);
+                    List<SmDomainInfo> dirs = LoadDomainInfoNewApi(dataManagerType);
                     if (dirs != null)
                     {
                         return dirs;
@@ -908,7 +907,7 @@ namespace MailMigrator.Providers.SmarterMail
                         ? m_smarterMailNamespace + ".MailboxManager"
                         : m_smarterMailNamespace + ".Mailboxes.MailboxManager");
 
-                object pMailboxManager;
+                object mailboxManager;
                 string path = GetMailAccountDir(mailAccount);
                 if (m_smarterMailVersion.Major >= 8)
                 {
@@ -916,14 +915,14 @@ namespace MailMigrator.Providers.SmarterMail
                 }
 
                 //new MailboxManager
-                pMailboxManager = Activator.CreateInstance(type, new object[] { mailAccount.UserName, path });
-                if (pMailboxManager == null)
+                mailboxManager = Activator.CreateInstance(type, new object[] { mailAccount.UserName, path });
+                if (mailboxManager == null)
                 {
                     throw new MailMigratorAccountException(
                         string.Format("Can not create MailboxManager for account {0}", mailAccount.UserNameWithDomain));
                 }
 
-                m_mailboxManagers[mailAccount.UserNameWithDomain] = pMailboxManager;
+                m_mailboxManagers[mailAccount.UserNameWithDomain] = mailboxManager;
             }
 
             return m_mailboxManagers[mailAccount.UserNameWithDomain];
@@ -999,27 +998,27 @@ namespace MailMigrator.Providers.SmarterMail
 
         private string GetMessageId(object smarterMailMessageObject)
         {
-            object smhead = smarterMailMessageObject.GetType().InvokeMember("Header",
+            object header = smarterMailMessageObject.GetType().InvokeMember("Header",
                                         BindingFlags.GetProperty,
                                         null,
                                         smarterMailMessageObject,
                                         null);
-            if (smhead != null)
+            if (header != null)
             {
                 // GetField returning null for a missing header makes the code fall back to parsing
                 // the Message-ID from the full message text.
-                object heads = smhead.GetType().InvokeMember("GetField",
+                object messageIdField = header.GetType().InvokeMember("GetField",
                                                                 BindingFlags.InvokeMethod,
                                                                 null,
-                                                                smhead,
+                                                                header,
                                                                 new string[1] { "Message-ID" });
-                if (heads != null)
+                if (messageIdField != null)
                 {
                     return MailMessageUtils.NormalizeMessageID(
-                        heads.GetType().InvokeMember("Value",
+                        messageIdField.GetType().InvokeMember("Value",
                                                  BindingFlags.GetProperty,
                                                  null,
-                                                 heads,
+                                                 messageIdField,
                                                  null).ToString());
                 }
             }
@@ -1045,8 +1044,7 @@ namespace MailMigrator.Providers.SmarterMail
                                                             null,
                                                             smarterMailMessageObject,
                                                             param);
-            text = (string)param[0];
-            return text;
+            return (string)param[0];
         }
 
         private MailMigrator.Core.Entities.IMAPFlags GetMessageFlags(object smarterMailMessageObject)
@@ -1278,18 +1276,18 @@ namespace MailMigrator.Providers.SmarterMail
             try
             {
                 RFC822Reader reader = new RFC822Reader(System.Text.Encoding.ASCII.GetBytes(msgtext));
-                var dt = reader.DateAsDateTime;
-                if (dt.HasValue)
+                var date = reader.DateAsDateTime;
+                if (date.HasValue)
                 {
-                    return dt.Value;
+                    return date.Value;
                 }
 
-                var rd = reader.ReceivedDateAsDateTime;
+                var receivedDates = reader.ReceivedDateAsDateTime;
                 // With no Date header, the last Received date in list order is used; the current
                 // time is the final fallback.
-                if (0 < rd.Count)
+                if (0 < receivedDates.Count)
                 {
-                    return rd[rd.Count - 1];
+                    return receivedDates[receivedDates.Count - 1];
                 }
             }
             catch (Exception ex)
@@ -1319,12 +1317,12 @@ namespace MailMigrator.Providers.SmarterMail
         {
             try
             {
-                int SmarterMailBuild;
-                Int32.TryParse(GetVersion().Split(',')[1].Split('=')[1].Split('.')[0], out SmarterMailBuild);
+                int majorVersion;
+                Int32.TryParse(GetVersion().Split(',')[1].Split('=')[1].Split('.')[0], out majorVersion);
                 //SmarterMail v.100 changed installer and data format
-                if (SmarterMailBuild >= 100)
+                if (majorVersion >= 100)
                 {
-                    Logger.Debug("SmarterMail version {0} is not supported", SmarterMailBuild);
+                    Logger.Debug("SmarterMail version {0} is not supported", majorVersion);
                     return false;
                 }
             }
