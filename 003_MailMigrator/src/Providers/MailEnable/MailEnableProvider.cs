@@ -104,7 +104,7 @@ namespace MailMigrator.Providers.MailEnable
 			mailboxClass.InvokeMember("Status", System.Reflection.BindingFlags.SetProperty, null, mb, new object[] { -1 });
 		}
 
-		static string s_mainEnableMailRootPath = null;
+		static string s_mailEnableMailRootPath = null;
 
 		/// <summary>
 		/// Cached in a static field for the life of the process after the first lookup. The sf
@@ -114,40 +114,40 @@ namespace MailMigrator.Providers.MailEnable
 		{
 			get
 			{
-				if (s_mainEnableMailRootPath == null)
+				if (s_mailEnableMailRootPath == null)
 				{
 					using (RegistryKey key = Registry.LocalMachine.OpenSubKey(MAIL_ENABLE_MAIL_ROOT))
 					{
 						if (key != null)
-							s_mainEnableMailRootPath = (string)key.GetValue("Mail Root Directory");
+							s_mailEnableMailRootPath = (string)key.GetValue("Mail Root Directory");
 						else
 							using (RegistryKey key2 = Registry.LocalMachine.OpenSubKey(MAIL_ENABLE_PATH))
 							{
 								if (key2 != null)
-									s_mainEnableMailRootPath = (string)key2.GetValue("Mail Root");
+									s_mailEnableMailRootPath = (string)key2.GetValue("Mail Root");
 								else
 									throw new Exception("Can not get Mail root path");
 							}
 					}
 				}
-				return s_mainEnableMailRootPath;
+				return s_mailEnableMailRootPath;
 			}
 		}
 
-		static string s_mainEnableDataPath = null;
+		static string s_mailEnableDataPath = null;
 
 		private string MailEnableDataPath
 		{
 			get
 			{
-				if (s_mainEnableDataPath == null)
+				if (s_mailEnableDataPath == null)
 				{
 					using (RegistryKey key = Registry.LocalMachine.OpenSubKey(MAIL_ENABLE_PATH))
 					{
-						s_mainEnableDataPath = key != null ? (string)key.GetValue("Data Directory") : null;
+						s_mailEnableDataPath = key != null ? (string)key.GetValue("Data Directory") : null;
 					}
 				}
-				return s_mainEnableDataPath;
+				return s_mailEnableDataPath;
 			}
 		}
 
@@ -393,8 +393,8 @@ namespace MailMigrator.Providers.MailEnable
 					// read from the file is already in the exclude list.
 					if (excludeMessageIds.ContainsId(filename))
 						continue;
-					string etrnuid = MailMessageUtils.GetNormalizedMessageIDFromFile(mailFile);
-					if (excludeMessageIds.ContainsId(etrnuid))
+					string messageId = MailMessageUtils.GetNormalizedMessageIDFromFile(mailFile);
+					if (excludeMessageIds.ContainsId(messageId))
 						continue;
 					IMAPFlags imapFlags = IMAPFlags.None;
 					if (flags.ContainsKey(Path.GetFileName(mailFile)))
@@ -440,9 +440,9 @@ namespace MailMigrator.Providers.MailEnable
 				mailMessage.UID = Path.GetFileNameWithoutExtension(mailMessageFile);
 			}
 
-			using (FileStream readFile = new FileStream(mailMessageFile, FileMode.Create))
+			using (FileStream fileStream = new FileStream(mailMessageFile, FileMode.Create))
 			{
-				readFile.Write(mailMessage.BodyContent, 0, mailMessage.BodyContent.Length);
+				fileStream.Write(mailMessage.BodyContent, 0, mailMessage.BodyContent.Length);
 			}
 		}
 

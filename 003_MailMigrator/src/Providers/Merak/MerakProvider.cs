@@ -270,35 +270,35 @@ namespace MailMigrator.Providers.Merak
 		{
 			if (m_mailboxDir != null) { return m_mailboxDir; }
 
-			string camPath = null;
+			string mailPath = null;
 			object apiInstance = Activator.CreateInstance(apiClass);
 			// Newer servers expose the storage path under the first property name and older ones
 			// under the second. Failures are ignored so the next source can be tried.
-			try { camPath = apiClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, apiInstance, new object[] { "C_System_Storage_Dir_MailPath" }) as string; }
+			try { mailPath = apiClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, apiInstance, new object[] { "C_System_Storage_Dir_MailPath" }) as string; }
 			catch (Exception ex) { Logger.IgnoreException(ex); }
-			if (camPath == null) {
-				try { camPath = apiClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, apiInstance, new object[] { "C_MailPath" }) as string; }
+			if (mailPath == null) {
+				try { mailPath = apiClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, apiInstance, new object[] { "C_MailPath" }) as string; }
 				catch (Exception ex) { Logger.IgnoreException(ex); }
 			}
-			if (camPath == null)
+			if (mailPath == null)
 			{
 				// The last fallback is "<InstallDir>\mail". It requires InstallDir to exist on
 				// disk.
-				camPath = GetInstallDir();
-				if (camPath == null || camPath == string.Empty || !Directory.Exists(camPath))
+				mailPath = GetInstallDir();
+				if (mailPath == null || mailPath == string.Empty || !Directory.Exists(mailPath))
 				{
 					throw new MailMigratorAccountException("Can not find mailbox path (IntstallDir) ");
 				}
-				if (camPath != null)
+				if (mailPath != null)
 				{
-					camPath = Path.Combine(camPath, "mail");
+					mailPath = Path.Combine(mailPath, "mail");
 				}
 			}
-			if ((camPath == null) || (camPath == string.Empty))
+			if ((mailPath == null) || (mailPath == string.Empty))
 			{
 				throw new MailMigratorAccountException("Can not find mailbox path ");
 			}
-			m_mailboxDir = camPath;
+			m_mailboxDir = mailPath;
 			return m_mailboxDir;
 		}
 
@@ -383,10 +383,10 @@ namespace MailMigrator.Providers.Merak
 					string tmpDomainName;
 					for (int i = 0; i < domainCount && !success; i++)
 					{
-						object r = apiClass.InvokeMember("GetDomain", BindingFlags.InvokeMethod, null, apiInstance, new object[] { i });
-						if (r != null)
+						object domain = apiClass.InvokeMember("GetDomain", BindingFlags.InvokeMethod, null, apiInstance, new object[] { i });
+						if (domain != null)
 						{
-							tmpDomainName = (string)r;
+							tmpDomainName = (string)domain;
 							domainInstance = OpenDomain(tmpDomainName);
 							if (domainInstance != null)
 							{
@@ -408,7 +408,7 @@ namespace MailMigrator.Providers.Merak
 		private string GetMailAccountFolder(MailAccount MailAccount, out bool IsIMap)
 		{
 			IsIMap = false;
-			string camPath = GetMailDir();
+			string path = GetMailDir();
 			object accountInstance = OpenAccount(MailAccount);
 			string mailBoxDirectory = string.Empty;
 			if (accountInstance != null)
@@ -422,73 +422,73 @@ namespace MailMigrator.Providers.Merak
 			}
 			if ((mailBoxDirectory == null) || (mailBoxDirectory == string.Empty))
 			{
-				camPath = null;
+				path = null;
 			}
 			else if (Path.IsPathRooted(mailBoxDirectory))
 			{
-				camPath = mailBoxDirectory;
+				path = mailBoxDirectory;
 			}
 			else
 			{
-				camPath = Path.Combine(camPath, mailBoxDirectory);
+				path = Path.Combine(path, mailBoxDirectory);
 			}
-			if ((camPath == null) || (camPath == string.Empty))
+			if ((path == null) || (path == string.Empty))
 			{
 				throw new MailMigratorAccountException(string.Format("Can not find mailbox path for account {0} on {1}", MailAccount.UserNameWithDomain, GetFullTitle()));
 			}
-			return (camPath);
+			return (path);
 		}
 
 
 		private string GetMailAccountBoxFolder(MailAccount MailAccount, string Box, out bool IsIMap)
 		{
 			bool isInbox = (string.IsNullOrEmpty(Box) || Box.Equals("inbox", StringComparison.OrdinalIgnoreCase));
-			string camPath = GetMailAccountFolder(MailAccount, out IsIMap);
+			string boxPath = GetMailAccountFolder(MailAccount, out IsIMap);
 			if (IsIMap)
 			{
 				if (isInbox)
 				{
-					camPath = Path.Combine(camPath, "inbox");
+					boxPath = Path.Combine(boxPath, "inbox");
 				}
 				else
 				{
 					// Imap folder
-					string accountRoot = camPath;
+					string accountRoot = boxPath;
 					// IMAP subfolders are first looked for under a "~" prefix. Spam and junk
 					// folders are created under that name; other folders fall back to the plain
 					// name below. Both candidates are checked against the account root so that
 					// "..\" in a folder name cannot escape it.
-					string camPath2 = Path.Combine(camPath, "~" + Box);
-					if (!IsInsideFolder(accountRoot, camPath2))
+					string tildeBoxPath = Path.Combine(boxPath, "~" + Box);
+					if (!IsInsideFolder(accountRoot, tildeBoxPath))
 					{
 						throw new MailMigratorAccountException(string.Format("Invalid mailbox folder name '{0}' for account {1}", Box, MailAccount.UserNameWithDomain));
 					}
-					if (Directory.Exists(camPath2))
+					if (Directory.Exists(tildeBoxPath))
 					{
-						return camPath2;
+						return tildeBoxPath;
 					}
 
 					if (Box.Equals("spam", StringComparison.OrdinalIgnoreCase) || Box.Equals("junk", StringComparison.OrdinalIgnoreCase))
 					{
-						Directory.CreateDirectory(camPath2);
-						return camPath2;
+						Directory.CreateDirectory(tildeBoxPath);
+						return tildeBoxPath;
 					}
 
 
-					camPath = Path.Combine(camPath, Box);
-					if (!IsInsideFolder(accountRoot, camPath))
+					boxPath = Path.Combine(boxPath, Box);
+					if (!IsInsideFolder(accountRoot, boxPath))
 					{
 						throw new MailMigratorAccountException(string.Format("Invalid mailbox folder name '{0}' for account {1}", Box, MailAccount.UserNameWithDomain));
 					}
 				}
 			}
 
-			if (!Directory.Exists(camPath))
+			if (!Directory.Exists(boxPath))
 			{
-				Directory.CreateDirectory(camPath);
+				Directory.CreateDirectory(boxPath);
 			}
 
-			return (camPath);
+			return (boxPath);
 		}
 
 		private static bool IsInsideFolder(string basePath, string path)
@@ -515,15 +515,15 @@ namespace MailMigrator.Providers.Merak
 							// flag bits in field 2. Lines with fewer than three fields are
 							// skipped. The first entry for a uid wins, and a non-numeric flag
 							// field is dropped silently.
-							string[] s = line.Split(',');
-							if (s.Length >= 3)
+							string[] fields = line.Split(',');
+							if (fields.Length >= 3)
 							{
-								string uid = s[0].ToLower();
+								string uid = fields[0].ToLower();
 								if (!flags.Contains(uid))
 								{
 									try
 									{
-										flags.Add(uid, int.Parse(s[2]));
+										flags.Add(uid, int.Parse(fields[2]));
 									}
 									catch (Exception ex)
 									{
@@ -559,21 +559,21 @@ namespace MailMigrator.Providers.Merak
 						String line;
 						while ((line = sr.ReadLine()) != null)
 						{
-							string[] s = line.Split(',');
-							if (s.Length >= 3)
+							string[] fields = line.Split(',');
+							if (fields.Length >= 3)
 							{
-								string uid = s[0];
+								string uid = fields[0];
 								if (flags.ContainsKey(uid))
 								{
-									IMAPFlags f = IMAPFlagsUtils.FlagsFromString(flags[uid]);
-									s[2] = (MailMessageFlagsToInt(f)).ToString();
+									IMAPFlags messageFlags = IMAPFlagsUtils.FlagsFromString(flags[uid]);
+									fields[2] = (MailMessageFlagsToInt(messageFlags)).ToString();
 								}
 								else
 								{
 									Logger.Debug("No message #{0} flags in cache", uid);
 								}
 							}
-							line = string.Join(",", s);
+							line = string.Join(",", fields);
 							sw.WriteLine(line);
 						}
 					}
@@ -778,10 +778,10 @@ namespace MailMigrator.Providers.Merak
 							// '-', so "2024abc-00000000.imap" looks up "2024abc". This matches the
 							// lower-cased keys built in DoLoadImapFlags.
 							string imapIndex = Path.GetFileNameWithoutExtension(fileName).ToLower();
-							int n = imapIndex.IndexOf('-');
-							if (n > 0)
+							int dashIndex = imapIndex.IndexOf('-');
+							if (dashIndex > 0)
 							{
-								imapIndex = imapIndex.Substring(0, n);
+								imapIndex = imapIndex.Substring(0, dashIndex);
 							}
 							IMAPFlags flags = IMAPFlags.None;
 							if (imapFlags.ContainsKey(imapIndex))
@@ -791,13 +791,13 @@ namespace MailMigrator.Providers.Merak
 
 							//skip bad start messages
 							fs.Position = 0;
-							ArrayList amerakLine = new ArrayList(256);
+							ArrayList merakLineBytes = new ArrayList(256);
 							byte c = 0;
 							// Reads up to the first LF. If the file has no LF, c is not 0x0A, the
 							// position stays at the end and no prefix check is made.
 							while (fs.Position < fs.Length && (c = (byte)fs.ReadByte()) != 0x0A)
 							{
-								amerakLine.Add(c);
+								merakLineBytes.Add(c);
 							}
 							if (c == 0x0A)
 							{
@@ -806,7 +806,7 @@ namespace MailMigrator.Providers.Merak
 								// rest is compared with the end of the file key. If it matches,
 								// the line is a numeric prefix to skip and the stream stays past
 								// it; otherwise the dump starts from byte 0.
-								string merakLine = new string(Encoding.ASCII.GetChars((byte[])amerakLine.ToArray(typeof(byte)), 0, amerakLine.Count - 1));
+								string merakLine = new string(Encoding.ASCII.GetChars((byte[])merakLineBytes.ToArray(typeof(byte)), 0, merakLineBytes.Count - 1));
 								while (merakLine.StartsWith("0"))
 								{
 									merakLine = merakLine.Substring(1, merakLine.Length - 1);
@@ -840,7 +840,7 @@ namespace MailMigrator.Providers.Merak
 			}
 		}
 
-		private string GetString(string s, int len)
+		private string PadWithZeros(string s, int len)
 		{
 			while (s.Length < len)
 			{
@@ -859,11 +859,11 @@ namespace MailMigrator.Providers.Merak
 			string fileName = DateTime.Today.ToString("yyyyMMdd");
 			if (isImap)
 			{
-				fileName += GetString(m_messageCount.ToString("X"), 5) + "-00000000.imap";
+				fileName += PadWithZeros(m_messageCount.ToString("X"), 5) + "-00000000.imap";
 			}
 			else
 			{
-				fileName += GetString(m_messageCount.ToString(), 8) + ".tmp";
+				fileName += PadWithZeros(m_messageCount.ToString(), 8) + ".tmp";
 			}
 
 			return fileName;
@@ -899,24 +899,24 @@ namespace MailMigrator.Providers.Merak
 		{
 			string headerName = "Date:";
 			string messageHeader = Encoding.ASCII.GetString(bodyContent);
-			int i = messageHeader.IndexOf(headerName);
-			if (i == -1)
+			int headerIndex = messageHeader.IndexOf(headerName);
+			if (headerIndex == -1)
 			{
 				throw new Exception(@"Cannot find ""Date"" header in the mail");
 			}
-			int k = i + headerName.Length;
-			int j = messageHeader.IndexOf("\n", k);
+			int valueStart = headerIndex + headerName.Length;
+			int lineEnd = messageHeader.IndexOf("\n", valueStart);
 			int count;
-			if (j == -1)
+			if (lineEnd == -1)
 			{
-				count = messageHeader.Length - k;
+				count = messageHeader.Length - valueStart;
 			}
 			else
 			{
-				count = j - k;
+				count = lineEnd - valueStart;
 			}
 
-			messageHeader = messageHeader.Substring(k, count).Trim();
+			messageHeader = messageHeader.Substring(valueStart, count).Trim();
 			return DateTime.Parse(messageHeader);
 		}
 

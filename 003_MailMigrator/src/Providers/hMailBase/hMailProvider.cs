@@ -330,8 +330,8 @@ namespace MailMigrator.Providers.hMailBase
             // The collections are refreshed before they are read, so accounts added on the server
             // since the object was created are included.
             RefreshObject(Domains);
-            int c = GetCount(Domains);
-            for (int i = 0; i < c; ++i)
+            int domainCount = GetCount(Domains);
+            for (int i = 0; i < domainCount; ++i)
             {
                 object domain = GetItem(Domains, i);
 
@@ -363,8 +363,8 @@ namespace MailMigrator.Providers.hMailBase
                 // returning null or by throwing.
                 try
                 {
-                    int aCount = GetCount(Accounts);
-                    for (int j = 0; j < aCount; j++)
+                    int accountCount = GetCount(Accounts);
+                    for (int j = 0; j < accountCount; j++)
                     {
                         object account = Accounts.GetType().InvokeMember(
                             "Item", BindingFlags.GetProperty, null, Accounts, new object[] { j });
@@ -525,7 +525,7 @@ namespace MailMigrator.Providers.hMailBase
                 string dataPath = GetDataPath();
                 // The INI sits in Bin next to Data, for example C:\X\Data gives
                 // C:\X\Bin\hMailServer.INI.
-                string hmailPath = Path.Combine(Path.GetDirectoryName(dataPath), @"Bin\hMailServer.INI");
+                string iniPath = Path.Combine(Path.GetDirectoryName(dataPath), @"Bin\hMailServer.INI");
 
                 string databaseType = null;
                 // A parameter counts as set whenever its value is non-null, even when empty.
@@ -535,7 +535,7 @@ namespace MailMigrator.Providers.hMailBase
                 }
                 else
                 {
-                    databaseType = IniFile.GetStringFromIniFile("Database", "type", string.Empty, hmailPath).ToLower();
+                    databaseType = IniFile.GetStringFromIniFile("Database", "type", string.Empty, iniPath).ToLower();
                 }
                 databaseType = databaseType.ToLower();
                 string databaseLogin = null;
@@ -545,7 +545,7 @@ namespace MailMigrator.Providers.hMailBase
                 }
                 else
                 {
-                    databaseLogin = IniFile.GetStringFromIniFile("Database", "username", string.Empty, hmailPath);
+                    databaseLogin = IniFile.GetStringFromIniFile("Database", "username", string.Empty, iniPath);
                 }
 
                 string databasePassword = null;
@@ -555,10 +555,10 @@ namespace MailMigrator.Providers.hMailBase
                 }
                 else
                 {
-                    databasePassword = IniFile.GetStringFromIniFile("Database", "password", string.Empty, hmailPath);
+                    databasePassword = IniFile.GetStringFromIniFile("Database", "password", string.Empty, iniPath);
                     // A passwordencryption value of "1" means the stored password is encrypted, so
                     // it is passed through the server's own Utilities.BlowfishDecrypt.
-                    if (IniFile.GetStringFromIniFile("Database", "passwordencryption", string.Empty, hmailPath) == "1")
+                    if (IniFile.GetStringFromIniFile("Database", "passwordencryption", string.Empty, iniPath) == "1")
                     {
                         object Utilities = mailApp.GetType().InvokeMember("Utilities", BindingFlags.GetProperty, null, mailApp, null);
 
@@ -573,7 +573,7 @@ namespace MailMigrator.Providers.hMailBase
                 }
                 else
                 {
-                    databaseServer = IniFile.GetStringFromIniFile("Database", "server", string.Empty, hmailPath);
+                    databaseServer = IniFile.GetStringFromIniFile("Database", "server", string.Empty, iniPath);
                 }
 
                 string databasePort = null;
@@ -583,7 +583,7 @@ namespace MailMigrator.Providers.hMailBase
                 }
                 else
                 {
-                    databasePort = IniFile.GetStringFromIniFile("Database", "port", string.Empty, hmailPath);
+                    databasePort = IniFile.GetStringFromIniFile("Database", "port", string.Empty, iniPath);
                 }
 
                 string databaseName = null;
@@ -593,7 +593,7 @@ namespace MailMigrator.Providers.hMailBase
                 }
                 else
                 {
-                    databaseName = IniFile.GetStringFromIniFile("Database", "database", string.Empty, hmailPath);
+                    databaseName = IniFile.GetStringFromIniFile("Database", "database", string.Empty, iniPath);
                 }
 
                 string databaseFile = null;
@@ -605,7 +605,7 @@ namespace MailMigrator.Providers.hMailBase
                 {
                     // For SQL Server CE the file is <databasefolder>\<database>.sdf built from the
                     // INI folder and the database name found above.
-                    string directory = IniFile.GetStringFromIniFile("Directories", "databasefolder", string.Empty, hmailPath);
+                    string directory = IniFile.GetStringFromIniFile("Directories", "databasefolder", string.Empty, iniPath);
                     if (directory != null)
                     {
                         databaseFile = directory + @"\" + databaseName + ".sdf";
@@ -930,15 +930,15 @@ namespace MailMigrator.Providers.hMailBase
             object Messages = Account.GetType().InvokeMember(
                 "Messages", BindingFlags.GetProperty, null, Account, null);
             // The count is read once, so messages added during the backup are not included.
-            int c = GetCount(Messages);
+            int messageCount = GetCount(Messages);
 
-            MailMigratorLogger.LogMessageCount(c, mailAccount);
+            MailMigratorLogger.LogMessageCount(messageCount, mailAccount);
 
             // position is 1-based and used only when reporting which message failed.
             int position = 0;
             int errors = 0;
 
-            for (int i = 0; i < c; i++)
+            for (int i = 0; i < messageCount; i++)
             {
                 position++;
                 try
