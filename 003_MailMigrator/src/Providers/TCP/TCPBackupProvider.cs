@@ -140,8 +140,7 @@ namespace MailMigrator.Providers.TCP
 
         protected virtual void DoListMessagesIds(MailAccount account, MessageIDList messageIDs)
         {
-            int messageCount = 0;
-            messageCount = DoGetMessagesCount();
+            int messageCount = DoGetMessagesCount();
 
             // Messages are numbered from zero; a null id is skipped instead of added.
             for (int i = 0; i < messageCount; i++)
